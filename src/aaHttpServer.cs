@@ -46,6 +46,7 @@ using System.Drawing;
 using System.Dynamic;
 using aaNCHRestClient.v2.Default;
 using Uri = System.Uri;
+using Container = aaNCHRestClient.v2.Default.Container;
 
 namespace ElleLix.HistClient.Database
 {

@@ -1,0 +1,9 @@
+namespace ElleLix.AFCommonTypes
+{
+    /// <summary>Sort direction.</summary>
+    public enum aaSortDirection
+    {
+        Ascending,
+        Descending
+    }
+}
