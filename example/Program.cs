@@ -19,6 +19,7 @@ namespace ElleLix.HistClient.Example
             if (args.Length < 2)
             {
                 Console.WriteLine("usage: Example.exe sql <name,port> <login> <password> [tag start end]");
+                Console.WriteLine("       Example.exe sqlhttp <url> <login> <password> [tag start end]");
                 Console.WriteLine("       Example.exe rest <url> [tag start end]");
                 return 2;
             }
@@ -32,12 +33,20 @@ namespace ElleLix.HistClient.Example
             {
                 aaHttpServer http = (aaHttpServer)servers.Add(new Uri(args[1]).Host, true);
                 http.BaseURLAddress = args[1];
+                // Mono has no Windows (Negotiate) sign-in, so the on-premises requests carry the
+                // list's authentication token instead, as they do under single sign-on.
+                http.AIMSSOEnabled = true;
                 server = http;
                 next = 2;
             }
             else
             {
-                aaServer sql = (aaServer)servers.Add(args[1]);
+                aaServer sql = (aaServer)servers.Add(args[0] == "sqlhttp" ? new Uri(args[1]).Host : args[1]);
+                if (args[0] == "sqlhttp")
+                {
+                    sql.BaseURLAddress = args[1];
+                    sql.UseHttp = true;
+                }
                 sql.TrustedConnection = false;
                 sql.LoginID = args[2];
                 sql.PlainPassword = args[3];

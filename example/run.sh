@@ -1,6 +1,6 @@
 #!/bin/bash
 # Builds, starts the historian stand-in, runs the example against it under Mono and Xvfb, and stops the stand-in.
-#   bash example/run.sh sql | rest
+#   bash example/run.sh sql | sqlhttp | rest
 set -uo pipefail
 cd "$(dirname "$0")/.."
 dotnet build ElleLix.HistClient.sln -nologo -v q > /dev/null || exit 1
@@ -11,6 +11,7 @@ exe=example/bin/Debug/net48/Example.exe
 period="ReactorTemp 2026-12-01T06:00:00Z 2026-12-01T07:00:00Z"
 case "${1:-sql}" in
 sql)  xvfb-run -a mono "$exe" sql localhost,14330 histuser Hist-Pass1 $period ;;
+sqlhttp) xvfb-run -a mono "$exe" sqlhttp http://localhost:8580 histuser Hist-Pass1 ;;
 rest) xvfb-run -a mono "$exe" rest http://localhost:8580 $period ;;
-*)    echo "usage: $0 sql|rest" >&2; exit 2 ;;
+*)    echo "usage: $0 sql|sqlhttp|rest" >&2; exit 2 ;;
 esac

@@ -17,7 +17,9 @@ public static class LocalhostCertificate
         {
             Directory.CreateDirectory(folder);
             using RSA rsa = RSA.Create(2048);
-            var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            DateTimeOffset now = DateTimeOffset.UtcNow;
+            // A subject of its own, so that a certificate made earlier and still trusted is never taken as its issuer.
+            var request = new CertificateRequest("CN=localhost, O=HistClient stand-in " + now.ToUnixTimeSeconds(), rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             var san = new SubjectAlternativeNameBuilder();
             san.AddDnsName("localhost");
             san.AddIpAddress(IPAddress.Loopback);
@@ -27,7 +29,6 @@ public static class LocalhostCertificate
             request.CertificateExtensions.Add(new X509KeyUsageExtension(
                 X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.KeyCertSign, false));
             request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
-            DateTimeOffset now = DateTimeOffset.UtcNow;
             using X509Certificate2 made = request.CreateSelfSigned(now.AddDays(-1), now.AddYears(20));
             File.WriteAllBytes(pfx, made.Export(X509ContentType.Pfx));
             File.WriteAllText(crt, made.ExportCertificatePem() + "\n");

@@ -1,12 +1,12 @@
 // Part of the historian stand-in (stubs/Historian): the OData $filter and $orderby texts its REST service reads
-// (eq ne gt ge lt le, and or not, toupper tolower contains startswith endswith; string, number, bool, null and
+// (eq ne gt ge lt le, and, toupper tolower contains; string, number, bool, null and
 // ISO 8601 date literals), evaluated over entities given as name -> value dictionaries.
 using System.Globalization;
 using System.Text;
 
 namespace Historian;
 
-/// <summary>A node of a parsed $filter: Kind is "lit", "prop", "call", "not" or a binary operator.</summary>
+/// <summary>A node of a parsed $filter: Kind is "lit", "prop", "call" or a binary operator.</summary>
 public sealed class ODataNode
 {
     public string Kind { get; set; }
@@ -27,6 +27,7 @@ public sealed class ODataNode
         return null;
     }
 
+    /// <summary>The value for the entity; a property "X@all" (string[]) stands for X in comparisons.</summary>
     public object Evaluate(IReadOnlyDictionary<string, object> entity)
     {
         switch (Kind)
@@ -34,30 +35,35 @@ public sealed class ODataNode
             case "lit":
                 return Value;
             case "prop":
-                if (!entity.TryGetValue(Name, out object value))
+                if (!entity.TryGetValue(Name + "@all", out object value) && !entity.TryGetValue(Name, out value))
                 {
                     throw new ODataException(400, "Unknown property " + Name + ".");
                 }
                 return value;
-            case "not":
-                return !(bool)Args[0].Evaluate(entity);
             case "and":
                 return (bool)Args[0].Evaluate(entity) && (bool)Args[1].Evaluate(entity);
-            case "or":
-                return (bool)Args[0].Evaluate(entity) || (bool)Args[1].Evaluate(entity);
             case "call":
-                var a = Args.Select(n => n.Evaluate(entity)).ToList();
+                var a = Args.Select(n => n.Evaluate(entity) is string[] m ? m.FirstOrDefault() : n.Evaluate(entity)).ToList();
                 switch (Name)
                 {
                     case "toupper": return (a[0] as string)?.ToUpperInvariant();
                     case "tolower": return (a[0] as string)?.ToLowerInvariant();
                     case "contains": return a[0] is string s1 && a[1] is string t1 && s1.Contains(t1, StringComparison.Ordinal);
-                    case "startswith": return a[0] is string s2 && a[1] is string t2 && s2.StartsWith(t2, StringComparison.Ordinal);
-                    case "endswith": return a[0] is string s3 && a[1] is string t3 && s3.EndsWith(t3, StringComparison.Ordinal);
                 }
                 throw new ODataException(400, "Unknown function " + Name + ".");
         }
-        int? c = ODataFilter.Compare(Args[0].Evaluate(entity), Args[1].Evaluate(entity));
+        object left = Args[0].Evaluate(entity), right = Args[1].Evaluate(entity);
+        if (left is string[] many)
+        {
+            // A property with several values (a tag's groups): eq matches any of them.
+            bool any = many.Any(m => ODataFilter.Compare(m, right) == 0);
+            if (Kind == "eq" || Kind == "ne")
+            {
+                return any == (Kind == "eq");
+            }
+            left = many.FirstOrDefault();
+        }
+        int? c = ODataFilter.Compare(left, right);
         switch (Kind)
         {
             case "eq": return c == 0;
@@ -86,14 +92,14 @@ public static class ODataFilter
 {
     public static readonly HashSet<string> Comparisons = new HashSet<string> { "eq", "ne", "gt", "ge", "lt", "le" };
 
-    private static readonly string[] Functions = { "toupper", "tolower", "contains", "startswith", "endswith" };
+    private static readonly string[] Functions = { "toupper", "tolower", "contains" };
 
     /// <summary>Parses a $filter text (throws ODataException 400 on a syntax it does not know).</summary>
     public static ODataNode Parse(string text)
     {
         var tokens = Tokenize(text);
         int pos = 0;
-        ODataNode node = ParseOr(tokens, ref pos);
+        ODataNode node = ParseAnd(tokens, ref pos);
         if (pos != tokens.Count)
         {
             throw Error("unexpected '" + tokens[pos].Text + "'");
@@ -173,37 +179,19 @@ public static class ODataFilter
         _ => throw new ODataException(400, "'" + value + "' is no date."),
     };
 
-    private static ODataNode ParseOr(List<Token> t, ref int pos)
-    {
-        ODataNode left = ParseAnd(t, ref pos);
-        while (pos < t.Count && t[pos].Is("or"))
-        {
-            pos++;
-            left = Binary("or", left, ParseAnd(t, ref pos));
-        }
-        return left;
-    }
-
     private static ODataNode ParseAnd(List<Token> t, ref int pos)
     {
-        ODataNode left = ParseNot(t, ref pos);
+        ODataNode left = ParseComparison(t, ref pos);
         while (pos < t.Count && t[pos].Is("and"))
         {
             pos++;
-            left = Binary("and", left, ParseNot(t, ref pos));
+            left = Binary("and", left, ParseComparison(t, ref pos));
         }
         return left;
     }
 
-    private static ODataNode ParseNot(List<Token> t, ref int pos)
+    private static ODataNode ParseComparison(List<Token> t, ref int pos)
     {
-        if (pos < t.Count && t[pos].Is("not"))
-        {
-            pos++;
-            var not = new ODataNode { Kind = "not" };
-            not.Args.Add(ParseNot(t, ref pos));
-            return not;
-        }
         ODataNode left = ParsePrimary(t, ref pos);
         if (pos < t.Count && t[pos].Word != null && Comparisons.Contains(t[pos].Word.ToLowerInvariant()))
         {
@@ -222,7 +210,7 @@ public static class ODataFilter
         Token token = t[pos++];
         if (token.Text == "(")
         {
-            ODataNode inner = ParseOr(t, ref pos);
+            ODataNode inner = ParseAnd(t, ref pos);
             Expect(t, ref pos, ")");
             return inner;
         }
@@ -247,11 +235,11 @@ public static class ODataFilter
             }
             pos++;
             var call = new ODataNode { Kind = "call", Name = word };
-            call.Args.Add(ParseOr(t, ref pos));
+            call.Args.Add(ParseAnd(t, ref pos));
             while (pos < t.Count && t[pos].Text == ",")
             {
                 pos++;
-                call.Args.Add(ParseOr(t, ref pos));
+                call.Args.Add(ParseAnd(t, ref pos));
             }
             Expect(t, ref pos, ")");
             return call;

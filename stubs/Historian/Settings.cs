@@ -25,6 +25,8 @@ public sealed class Settings
     public bool Unavailable { get; set; }
     /// <summary>--redirect-settings: the cloud settings answer 301 once.</summary>
     public bool RedirectSettings { get; set; }
+    /// <summary>--settings-without-value: the cloud settings answer has no "Value".</summary>
+    public bool SettingsWithoutValue { get; set; }
 
     public static Settings Parse(string[] args)
     {
@@ -44,6 +46,7 @@ public sealed class Settings
                 case "--page-size": settings.PageSize = int.Parse(Next()); break;
                 case "--unavailable": settings.Unavailable = true; break;
                 case "--redirect-settings": settings.RedirectSettings = true; break;
+                case "--settings-without-value": settings.SettingsWithoutValue = true; break;
                 default: throw new ArgumentException("Unknown option " + args[i]);
             }
         }

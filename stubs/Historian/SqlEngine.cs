@@ -380,6 +380,10 @@ public sealed partial class SqlEngine : ISqlEngine
         {
             return null;
         }
+        if (token.StartsWith('@'))
+        {
+            throw Error(137, $"Must declare the scalar variable \"{token}\".");
+        }
         if (int.TryParse(token, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int i))
         {
             return i;
