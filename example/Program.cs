@@ -2,25 +2,34 @@ using System;
 using System.Collections;
 using System.Data;
 using System.Globalization;
+using System.Threading;
+using System.Windows.Forms;
 using ElleLix.HistClient.Database;
+using ElleLix.HistClient.Database.Server;
 
 namespace ElleLix.HistClient.Example
 {
     /// <summary>
     /// A short program that uses the library as a client program does: it makes a server list,
     /// adds the server named on its command line, logs on, prints the state, versions and first
-    /// groups, and the process history of a tag over a period.
+    /// groups, and the process history of a tag over a period; or opens and closes the sign-in dialog.
     /// </summary>
     internal static class Program
     {
         [STAThread]
         private static int Main(string[] args)
         {
+            if (args.Length == 1 && args[0] == "dialog")
+            {
+                return ShowDialog();
+            }
             if (args.Length < 2)
             {
                 Console.WriteLine("usage: Example.exe sql <name,port> <login> <password> [tag start end]");
                 Console.WriteLine("       Example.exe sqlhttp <url> <login> <password> [tag start end]");
                 Console.WriteLine("       Example.exe rest <url> [tag start end]");
+                Console.WriteLine("       Example.exe cloud <url containing .com> [tag start end]");
+                Console.WriteLine("       Example.exe dialog");
                 return 2;
             }
 
@@ -29,13 +38,15 @@ namespace ElleLix.HistClient.Example
 
             IServerInterface server;
             int next;
-            if (args[0] == "rest")
+            if (args[0] == "rest" || args[0] == "cloud")
             {
+                // A URL containing ".com" signs in to the cloud: a token from the sign-in SDK, then
+                // the REST URL from the URL's settings, then the token on every request.
                 aaHttpServer http = (aaHttpServer)servers.Add(new Uri(args[1]).Host, true);
                 http.BaseURLAddress = args[1];
                 // Mono has no Windows (Negotiate) sign-in, so the on-premises requests carry the
                 // list's authentication token instead, as they do under single sign-on.
-                http.AIMSSOEnabled = true;
+                http.AIMSSOEnabled = args[0] == "rest";
                 server = http;
                 next = 2;
             }
@@ -88,6 +99,37 @@ namespace ElleLix.HistClient.Example
             }
             aaHttpServer http = (aaHttpServer)server;
             Console.WriteLine("system version: {0}, licence server: {1}, access: {2}", http.SystemVersion, http.GetLicenseServer(), http.AccessMethod);
+            Console.WriteLine("edition: {0}, authentication: {1}", http.RevisionNumber, http.AuthenticationMethod);
+            if (!http.isOnPrem)
+            {
+                Console.WriteLine("token tenant: {0}", http.GetTenantId(http.LoggedOnToken));
+            }
+        }
+
+        /// <summary>
+        /// Opens the sign-in dialog, lets it run for two seconds and closes it. Under Mono its
+        /// browser has no engine, so no page loads and the callback is never called.
+        /// </summary>
+        private static int ShowDialog()
+        {
+            string handedOver = null;
+            using (BrowserForm form = new BrowserForm("https://signin.example/return", "https://signin.example/signout",
+                "https://signin.example/signout/complete", text => handedOver = text))
+            {
+                form.Title = "Example historian";
+                form.Show();
+                form.Browser.Navigate("https://signin.example/authorize");
+                DateTime until = DateTime.Now.AddSeconds(2);
+                while (DateTime.Now < until)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
+                Console.WriteLine("dialog: \"{0}\", shown: {1}, page loaded: {2}", form.Text, form.Visible, form.Browser.Document != null);
+                form.Close();
+                Console.WriteLine("dialog closed: {0}, handed over: {1}", form.IsDisposed, handedOver ?? "nothing");
+            }
+            return 0;
         }
 
         private static void PrintGroups(IGroup[] groups, string indent, int depth)

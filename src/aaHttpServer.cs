@@ -432,7 +432,7 @@ namespace ElleLix.HistClient.Database
         {
             if (group != null)
             {
-                this.m_RestGroupNode = group as aaGroup;
+                this.m_RestGroupNode = group;
             }
         }
 
@@ -2292,9 +2292,7 @@ namespace ElleLix.HistClient.Database
         /// </summary>
         public void TriggerStateNotification()
         {
-            // We don't have a local server list
-            aaServers servers = m_serverList;
-
+            m_serverList?.ReportServerStateChange(this, m_state, DateTime.Now, string.Empty);
         }
 
         /// <summary>

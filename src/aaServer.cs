@@ -1505,7 +1505,7 @@ namespace ElleLix.HistClient.Database
 
                 DisableReconnection();
                 m_bIsDualEnabled = false;
-                m_reconnectInterval = 120;
+                m_reconnectInterval = ReadReconnectIntervalFromWinIni();
                 UpdatePartnerFromPrimaryServer(startthreadwithPartnerName);
 
                 m_iNumberOfRetries = 0;

@@ -6,16 +6,13 @@ using System.Net.Sockets;
 namespace ElleLix.HistClient.Database.Tests
 {
     /// <summary>
-    /// The historian stand-in (stubs/Historian). test.sh starts one with the default settings on
-    /// 127.0.0.1 (TDS 14330, HTTP 8580); a test that needs other settings starts its own instance
-    /// on free ports and stops it.
+    /// An instance of the historian stand-in (stubs/Historian), started with the given options on
+    /// free ports of 127.0.0.1 and stopped when disposed.
     /// </summary>
     internal sealed class StandIn : IDisposable
     {
         public const string Login = "histuser";
         public const string Password = "Hist-Pass1";
-        public const string DefaultSqlName = "localhost,14330";
-        public const string DefaultRestUrl = "http://localhost:8580";
 
         private readonly string[] m_options;
         private Process m_process;
@@ -77,9 +74,9 @@ namespace ElleLix.HistClient.Database.Tests
         }
 
         /// <summary>A SQL historian of the list, with the stand-in's SQL login and a short logon time-out.</summary>
-        public static aaServer AddSqlServer(aaServers servers, string name = DefaultSqlName)
+        public aaServer AddSqlServer(aaServers servers)
         {
-            aaServer server = (aaServer)servers.Add(name);
+            aaServer server = (aaServer)servers.Add(SqlName);
             server.TrustedConnection = false;
             server.LoginID = Login;
             server.PlainPassword = Password;
