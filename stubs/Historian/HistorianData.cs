@@ -1,4 +1,4 @@
-// Stand-in for the historian's servers (its SQL Server database Runtime and, later, its HTTP services), for tests
+// Stand-in for the historian's servers (its SQL Server database Runtime and its HTTP services), for tests
 // and the example; not part of the library. This file: the data model and its loader (runtime-data.json).
 using System.Globalization;
 using System.Text.Json;
@@ -14,8 +14,6 @@ public sealed class HistorianData
     private readonly Dictionary<string, int> m_objectIds = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
     private int m_nextObjectId = 1000;
 
-    public string Login { get; set; }
-    public string Password { get; set; }
     /// <summary>@@SERVERNAME.</summary>
     public string ServerName { get; set; }
     /// <summary>SERVERPROPERTY('MachineName'); also the events' Provider_NodeName.</summary>
@@ -96,8 +94,10 @@ public sealed class HistorianData
 
     public HistorianUser FindUser(int userKey) => Users.Find(u => u.UserKey == userKey);
 
+    public HistorianUser FindLogin(string login) => Users.Find(u => string.Equals(u.Login, login, StringComparison.OrdinalIgnoreCase));
+
     /// <summary>The user key of a SQL login, 0 when the login is no user of the data.</summary>
-    public int UserKeyOf(string login) => Users.Find(u => string.Equals(u.Login, login, StringComparison.OrdinalIgnoreCase))?.UserKey ?? 0;
+    public int UserKeyOf(string login) => FindLogin(login)?.UserKey ?? 0;
 
     /// <summary>OBJECT_ID: null when the object does not exist.</summary>
     public int? ObjectId(string name) => m_objectIds.TryGetValue(name, out int id) ? id : null;
@@ -138,6 +138,10 @@ public sealed class HistorianUser
     public int UserKey { get; set; }
     public string Login { get; set; }
     public string UserName { get; set; }
+    /// <summary>The password of its SQL login; null when it has none.</summary>
+    public string Password { get; set; }
+    /// <summary>Whether it may create, change and drop objects and change SystemParameter.</summary>
+    public bool CanChangeSchema { get; set; }
 }
 
 /// <summary>An engineering-unit dimension and its colour as a COLORREF (0x00BBGGRR, decimal in the data).</summary>

@@ -1,5 +1,6 @@
-// Stand-in for the historian's servers (its SQL Server database Runtime and, later, its HTTP services), for tests
-// and the example; not part of the library. Options: see Settings.
+// Stand-in for the historian's servers (its SQL Server database Runtime and its HTTP services), for tests
+// and the example; not part of the library. Options: see Settings. Retrieval modes other than Cyclic and Delta are
+// answered as Cyclic (Retrieval.cs).
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 

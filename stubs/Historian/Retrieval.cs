@@ -1,4 +1,4 @@
-// Stand-in for the historian's servers (its SQL Server database Runtime and, later, its HTTP services), for tests
+// Stand-in for the historian's servers (its SQL Server database Runtime and its HTTP services), for tests
 // and the example; not part of the library. This file: process-history retrieval, shared by SQL and REST.
 // Retrieval modes other than Cyclic and Delta are answered as Cyclic.
 namespace Historian;

@@ -1,4 +1,4 @@
-// Stand-in for the historian's servers (its SQL Server database Runtime and, later, its HTTP services), for tests
+// Stand-in for the historian's servers (its SQL Server database Runtime and its HTTP services), for tests
 // and the example; not part of the library. This file: the command-line options.
 namespace Historian;
 
@@ -17,6 +17,8 @@ public sealed class Settings
     public string SystemVersion { get; set; }
     /// <summary>--without-objects a,b: these database objects start missing.</summary>
     public List<string> WithoutObjects { get; set; } = new List<string>();
+    /// <summary>--without-parameter NAME: this system parameter starts missing.</summary>
+    public string WithoutParameter { get; set; }
     /// <summary>--partner NAME: what aaGetHistorianPartners returns (default none).</summary>
     public string Partner { get; set; }
     /// <summary>--page-size N: the REST page size.</summary>
@@ -42,6 +44,7 @@ public sealed class Settings
                 case "--cert-dir": settings.CertDir = Next(); break;
                 case "--system-version": settings.SystemVersion = Next(); break;
                 case "--without-objects": settings.WithoutObjects.AddRange(Next().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)); break;
+                case "--without-parameter": settings.WithoutParameter = Next(); break;
                 case "--partner": settings.Partner = Next(); break;
                 case "--page-size": settings.PageSize = int.Parse(Next()); break;
                 case "--unavailable": settings.Unavailable = true; break;
@@ -65,6 +68,7 @@ public sealed class Settings
         {
             data.RemoveObject(name);
         }
+        data.SystemParameters.Remove(WithoutParameter ?? string.Empty);
         if (!string.IsNullOrEmpty(Partner))
         {
             data.SystemParameters["HistorianPartner"] = Partner;

@@ -57,7 +57,7 @@ public sealed class SqlSession
 /// <summary>The statement engine: computes every answer from the stand-in's data.</summary>
 public interface ISqlEngine
 {
-    /// <summary>True when login and password are the SQL login of the data.</summary>
+    /// <summary>True when login and password are the SQL login of a user of the data.</summary>
     bool CheckLogin(string login, string password);
 
     /// <summary>Runs a batch (or the statement of sp_executesql, with its parameters by name, '@' included).</summary>

@@ -1,4 +1,4 @@
-// Stand-in for the historian's servers (its SQL Server database Runtime and, later, its HTTP services), for tests
+// Stand-in for the historian's servers (its SQL Server database Runtime and its HTTP services), for tests
 // and the example; not part of the library. This file: the statement engine (batches, session statements,
 // procedures, cursors, scripts); SqlEngineSelect.cs answers the SELECT statements.
 using System.Globalization;
@@ -23,7 +23,7 @@ public sealed partial class SqlEngine : ISqlEngine
         m_sources = CreateSources();
     }
 
-    public bool CheckLogin(string login, string password) => Cmp.Equals(login, m_data.Login) && password == m_data.Password;
+    public bool CheckLogin(string login, string password) => m_data.FindLogin(login) is { Password: not null } user && password == user.Password;
 
     public SqlOutcome Execute(SqlSession session, string sql, IReadOnlyDictionary<string, object> parameters)
     {
@@ -131,9 +131,33 @@ public sealed partial class SqlEngine : ISqlEngine
         {
             RequireObject(ObjectName(m.Groups[1].Value));
         }
+        else if ((m = Regex.Match(s, @"^IF NOT EXISTS ?\((SELECT .+?)\) INSERT INTO ([\w\.\[\]]+) ?\(([^()]+)\) VALUES ?\((.+)\)$", Ci)).Success)
+        {
+            if (Select(session, m.Groups[1].Value).Rows.Count == 0)
+            {
+                if (!Cmp.Equals(ObjectName(m.Groups[2].Value), "SystemParameter"))
+                {
+                    throw Error(50000, $"The stand-in does not answer INSERT INTO '{m.Groups[2].Value}'.");
+                }
+                RequireSchemaRight(session, "INSERT", "SystemParameter");
+                Dictionary<string, string> row = m.Groups[3].Value.Split(',').Select(c => c.Trim(' ', '[', ']'))
+                    .Zip(SplitTop(m.Groups[4].Value, ",").Select(v => Convert.ToString(Constant(v.Trim()), CultureInfo.InvariantCulture)))
+                    .ToDictionary(p => p.First, p => p.Second, Cmp);
+                m_data.SystemParameters[row["Name"]] = row["Value"];
+                items.Add(new SqlRowCount(1));
+            }
+        }
         else if (Regex.IsMatch(s, @"^(CREATE|ALTER|DROP|IF|EXEC ?\(|EXECUTE ?\()", Ci)
             && Regex.IsMatch(s, @"\b(CREATE|ALTER|DROP) (?:OR ALTER )?(PROCEDURE|PROC|FUNCTION|VIEW|TRIGGER|TABLE) ", Ci))
         {
+            Match change = Regex.Matches(s, @"\b(CREATE|ALTER|DROP) (?:OR ALTER )?(PROC(?:EDURE)?|FUNCTION|VIEW|TRIGGER|TABLE) (?:IF EXISTS )?([\w\.\[\]#]+)", Ci)
+                .FirstOrDefault(c => !c.Groups[3].Value.StartsWith('#'));
+            if (change != null && m_data.FindLogin(session.Login)?.CanChangeSchema != true)
+            {
+                string verb = change.Groups[1].Value.ToUpperInvariant(), type = Regex.Replace(change.Groups[2].Value.ToUpperInvariant(), "^PROC$", "PROCEDURE");
+                throw verb == "CREATE" ? Error(262, $"CREATE {type} permission denied in database '{session.Database}'.")
+                    : Error(verb == "DROP" ? 3701 : 15151, $"Cannot {verb.ToLowerInvariant()} the {type.ToLowerInvariant()} '{ObjectName(change.Groups[3].Value)}', because it does not exist or you do not have permission.");
+            }
             // A script batch: DROP removes its object, CREATE / ALTER adds it (the body is not kept).
             foreach (Match d in Regex.Matches(s, @"\bDROP (?:PROCEDURE|PROC|FUNCTION|VIEW|TRIGGER|TABLE) (?:IF EXISTS )?([\w\.\[\]]+)", Ci))
             {
@@ -153,6 +177,10 @@ public sealed partial class SqlEngine : ISqlEngine
             Dictionary<string, string> parameters = Cmp.Equals(table, "SystemParameter") ? m_data.SystemParameters
                 : Cmp.Equals(table, "RuntimeParameter") ? m_data.RuntimeParameters : throw Error(208, $"Invalid object name '{m.Groups[1].Value}'.");
             RequireRuntimeObject(session, null, table, m.Groups[1].Value);
+            if (parameters == m_data.SystemParameters)
+            {
+                RequireSchemaRight(session, "UPDATE", table);
+            }
             string name = Unquote(m.Groups[3].Value);
             bool found = parameters.ContainsKey(name);
             if (found)
@@ -287,6 +315,15 @@ public sealed partial class SqlEngine : ISqlEngine
         if (m_data.ObjectId(name) == null)
         {
             throw Error(208, $"Invalid object name '{name}'.");
+        }
+    }
+
+    /// <summary>Error 229 unless the session's user may change the schema (SystemParameter).</summary>
+    private void RequireSchemaRight(SqlSession session, string permission, string table)
+    {
+        if (m_data.FindLogin(session.Login)?.CanChangeSchema != true)
+        {
+            throw Error(229, $"The {permission} permission was denied on the object '{table}', database 'Runtime', schema 'dbo'.");
         }
     }
 

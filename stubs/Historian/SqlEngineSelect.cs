@@ -1,4 +1,4 @@
-// Stand-in for the historian's servers (its SQL Server database Runtime and, later, its HTTP services), for tests
+// Stand-in for the historian's servers (its SQL Server database Runtime and its HTTP services), for tests
 // and the example; not part of the library. This file: SELECT over the data's tables and views (one table or one
 // of the joins the library sends), with WHERE (AND-ed comparisons, IN, NOT IN), TOP, DISTINCT, ORDER BY, UNION,
 // COUNT, and the History table answered by Retrieval.

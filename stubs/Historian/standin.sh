@@ -3,6 +3,7 @@
 #   standin.sh start [stand-in options]   builds it if needed, starts it, waits until it listens, trusts its certificate
 #   standin.sh stop
 set -euo pipefail
+PATH="$PATH:/usr/sbin:/sbin"
 here="$(cd "$(dirname "$0")" && pwd)"
 state="${HISTCLIENT_STANDIN_STATE:-/tmp/histclient-standin}"
 dll="$here/bin/Debug/net10.0/Historian.dll"

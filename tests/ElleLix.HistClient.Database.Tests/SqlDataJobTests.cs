@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using ElleLix.AFCommonTypes;
 using ElleLix.HistClient.Util;
 using Xunit;
@@ -254,13 +253,12 @@ namespace ElleLix.HistClient.Database.Tests
         [Fact]
         public void MissingObjectsThatCannotBeRepairedFailTheLogOnUnlessAnAdminRepairsThem()
         {
-            string data = Path.Combine(Path.GetTempPath(), "histclient-noschema-" + Guid.NewGuid().ToString("N") + ".json");
-            string json = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Environment.GetEnvironmentVariable("HISTCLIENT_STANDIN_DLL")), "runtime-data.json"));
-            File.WriteAllText(data, Regex.Replace(json, "\"aaHistClientSchemaVersion\": \"6\",", ""));
-            using (StandIn broken = StandIn.Start("--data", data, "--without-objects", "aaSysjobExists"))
+            using (StandIn broken = StandIn.Start("--without-objects", "aaSysjobExists", "--without-parameter", "aaHistClientSchemaVersion"))
             {
                 aaServers servers = new aaServers(false);
-                aaServer server = broken.AddSqlServer(servers);
+                aaServer reader = broken.AddSqlServer(servers);
+                reader.LoginID = "histreader";
+                reader.PlainPassword = "Reader-Pass1";
                 aaServer admin = broken.AddSqlServer(new aaServers(false));
                 List<IServerInterface> asked = new List<IServerInterface>();
                 bool agree = false;
@@ -269,22 +267,22 @@ namespace ElleLix.HistClient.Database.Tests
                     Assert.Equal(aaUserNotification.MissingDatabaseObjects, n);
                     asked.Add(s);
                     answer = admin;
-                    return agree && s == server;
+                    return agree;
                 };
                 string message;
-                Assert.False(server.LogOn(out message));
+                Assert.False(reader.LogOn(out message));
                 Assert.Equal(Texts.GetString("aaServer_MissingDatabaseObjects"), message);
-                Assert.Equal(new[] { server }, asked.ToArray());
+                Assert.Equal(new[] { reader }, asked.ToArray());
 
-                // Agreeing hands over an admin server, which logs on (and repairs) in turn; here it can't either.
+                // Agreeing hands over an admin server, whose logon creates the object and the schema parameter.
                 asked.Clear();
                 agree = true;
-                Assert.False(server.LogOn(out message));
-                Assert.Equal(Texts.GetString("aaServer_MissingDatabaseObjects"), message);
-                Assert.Equal(new IServerInterface[] { server, admin }, asked.ToArray());
+                Assert.True(reader.LogOn(out message), message);
+                Assert.Equal(new[] { reader }, asked.ToArray());
+                Assert.Equal("6", reader.SchemaVersion);
                 Assert.False(admin.LoggedOn);
+                reader.LogOff();
             }
-            File.Delete(data);
         }
     }
 }
