@@ -3,6 +3,7 @@
 # Xvfb. Each test class starts its own stand-in instance (stubs/Historian) on free ports and stops it.
 set -uo pipefail
 cd "$(dirname "$0")"
+export HOME="${HOME:-$(getent passwd "$(id -u)" | cut -d: -f6)}"
 dotnet build ElleLix.HistClient.sln -nologo -v q || exit 1
 export HISTCLIENT_STANDIN_STATE=$(mktemp -d)
 bash stubs/Historian/standin.sh start --tds-port $((20000 + RANDOM % 10000)) --http-port $((30000 + RANDOM % 10000)) || exit 1

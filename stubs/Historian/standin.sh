@@ -4,6 +4,7 @@
 #   standin.sh stop
 set -euo pipefail
 PATH="$PATH:/usr/sbin:/sbin"
+export HOME="${HOME:-$(getent passwd "$(id -u)" | cut -d: -f6)}"
 here="$(cd "$(dirname "$0")" && pwd)"
 state="${HISTCLIENT_STANDIN_STATE:-/tmp/histclient-standin}"
 dll="$here/bin/Debug/net10.0/Historian.dll"
