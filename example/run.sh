@@ -11,7 +11,7 @@ exe=example/bin/Debug/net48/Example.exe
 period="ReactorTemp 2026-12-01T06:00:00Z 2026-12-01T07:00:00Z"
 case "${1:-sql}" in
 sql)  xvfb-run -a mono "$exe" sql localhost,14330 histuser Hist-Pass1 $period ;;
-sqlhttp) xvfb-run -a mono "$exe" sqlhttp http://localhost:8580 histuser Hist-Pass1 ;;
+sqlhttp) xvfb-run -a mono "$exe" sqlhttp http://localhost:8580 histuser Hist-Pass1 $period ;;
 rest) xvfb-run -a mono "$exe" rest http://localhost:8580 $period ;;
 cloud) xvfb-run -a mono "$exe" cloud http://127.0.0.1:8580/tenant.com $period ;;  # ".com" in the path: the cloud sign-in
 dialog) xvfb-run -a mono "$exe" dialog ;;

@@ -2824,7 +2824,7 @@ namespace ElleLix.HistClient.Database
 
             if (UseHttp)
             {
-                return m_sqlHttpConnection.ExecuteSQL(PreambleForHttp() + commandText, false);
+                return m_sqlHttpConnection.ExecuteSQL(PreambleForHttp() + commandText, false, param);
             }
             // FogBugz 233282 Server must be logged on until this operations returns
             // Unfortunately, the lock proves detrimental if a lengthy event/alarm query takes place...

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -10,8 +12,8 @@ using ElleLix.HistClient.Util;
 namespace ElleLix.HistClient.Database
 {
     /// <summary>
-    /// SQL over HTTP: each statement is POSTed to BaseAddress/SQLServer with basic authentication; a result
-    /// comes back as a DataTable's XML with its schema.
+    /// SQL over HTTP: each statement is POSTed to BaseAddress/SQLServer with basic authentication, its parameters
+    /// (if any) as name=value options of the query string; a result comes back as a DataTable's XML with its schema.
     /// </summary>
     public class aaSqlHttpConnection
     {
@@ -39,11 +41,11 @@ namespace ElleLix.HistClient.Database
         }
 
         /// <summary>
-        /// Runs the SQL and returns its first result set; throws when it has no rows, unless told not to.
+        /// Runs the SQL with its parameters and returns its first result set; throws when it has no rows, unless told not to.
         /// </summary>
-        public DataView ExecuteSQL(string commandText, bool ignoreZeroRowCountException)
+        public DataView ExecuteSQL(string commandText, bool ignoreZeroRowCountException, List<SqlParameter> parameters = null)
         {
-            string answer = Send("query", commandText);
+            string answer = Send("query", commandText, parameters);
             DataTable table = new DataTable();
             if (answer.Length > 0)
             {
@@ -72,9 +74,13 @@ namespace ElleLix.HistClient.Database
             Send("raw", commandText);
         }
 
-        private string Send(string mode, string commandText)
+        private string Send(string mode, string commandText, List<SqlParameter> parameters = null)
         {
             string url = (BaseAddress ?? string.Empty).TrimEnd('/') + "/" + (SQLServer ?? string.Empty).Trim('/') + "?mode=" + mode;
+            foreach (SqlParameter parameter in parameters ?? new List<SqlParameter>())
+            {
+                url += "&" + Uri.EscapeDataString(parameter.ParameterName) + "=" + Uri.EscapeDataString(Convert.ToString(parameter.Value, CultureInfo.InvariantCulture));
+            }
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "POST";
             request.ContentType = "text/plain; charset=utf-8";

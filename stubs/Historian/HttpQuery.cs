@@ -20,6 +20,10 @@ public sealed class HttpQuery
     /// <summary>The decoded value of the first option of that name (ignoring case), null when absent.</summary>
     public string Get(string name) => parts.FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
 
+    /// <summary>The options whose names begin with '@' (the parameters of a SQL-over-HTTP statement), by name.</summary>
+    public Dictionary<string, object> SqlParameters() => parts.Where(p => p.Name.StartsWith('@'))
+        .GroupBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => (object)g.First().Value, StringComparer.OrdinalIgnoreCase);
+
     /// <summary>The raw query with the option of that name replaced by name=value (added at the end).</summary>
     public string With(string name, string value) =>
         string.Join("&", parts.Where(p => !p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Select(p => p.Raw).Append(name + "=" + value));

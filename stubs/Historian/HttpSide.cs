@@ -120,7 +120,7 @@ public sealed class HttpSide
             {
                 sql = reader.ReadToEnd();
             }
-            return HttpSql.Answer(engine, mode, request.Headers["Authorization"], sql);
+            return HttpSql.Answer(engine, mode, request.Headers["Authorization"], sql, query.SqlParameters());
         }
         return HttpAnswer.Text(404, "Not found: " + path);
     }

@@ -1,6 +1,7 @@
 // Part of the historian stand-in (stubs/Historian): SQL over HTTP. POST <any path>?mode=open|query|nonquery|raw,
-// body = SQL text, Basic credentials = the SQL login; query answers the first result set with columns as a
-// DataTable "Result" in XML with its schema, nonquery the rows affected (-1 when none is reported).
+// body = SQL text, parameters = the query string's options named @..., Basic credentials = the SQL login; query
+// answers the first result set with columns as a DataTable "Result" in XML with its schema, nonquery the rows
+// affected (-1 when none is reported).
 using System.Data;
 using System.Globalization;
 using System.Text;
@@ -9,7 +10,7 @@ namespace Historian;
 
 public static class HttpSql
 {
-    public static HttpAnswer Answer(ISqlEngine engine, string mode, string authorization, string sql)
+    public static HttpAnswer Answer(ISqlEngine engine, string mode, string authorization, string sql, Dictionary<string, object> parameters)
     {
         string login = string.Empty, password = string.Empty;
         if (authorization != null && authorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
@@ -35,7 +36,7 @@ public static class HttpSql
         try
         {
             outcome = string.IsNullOrWhiteSpace(sql) ? new SqlOutcome()
-                : engine.Execute(new SqlSession { Login = login }, sql, new Dictionary<string, object>());
+                : engine.Execute(new SqlSession { Login = login }, sql, parameters);
         }
         catch (SqlErrorException e)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -139,6 +140,18 @@ namespace ElleLix.HistClient.Database.Tests
             Assert.Equal(new[] { 2 }, keys(false, false));
             Assert.Equal(Texts.Format("aaServer_UnexpectedNumberOfRowsUpdated", 0),
                 Assert.Throws<ApplicationException>(() => Server.UpdateAnnotation(key, tag, start, false, "gone")).Message);
+        }
+
+        [Fact]
+        public void CreateTagAndProcessHistoryBindTheirParameterOverHttp()
+        {
+            aaTag tag = m_fixture.Servers.CreateTag(Server.Name, "ReactorTemp", false);
+            Assert.Equal(aaTagType.Analog, tag.TypeAsTagType);
+            DateTime day = new DateTime(2026, 12, 1, 0, 0, 0, DateTimeKind.Utc);
+            DataView history = Server.GetProcessData(new ArrayList { tag }, new aaRetrievalOptions { CycleCount = 3 }, day, day.AddHours(2));
+            Assert.Equal(new[] { 80, 80 + 45 * Math.Sin(Math.PI / 6), 80 + 45 * Math.Sin(Math.PI / 3) }.Select(v => Math.Round(v, 3)),
+                history.Cast<DataRowView>().Select(r => (double)r["aaDV"]));
+            Assert.All(history.Cast<DataRowView>(), r => Assert.Equal("degC", r["aaUnit"]));
         }
 
         [Fact]
