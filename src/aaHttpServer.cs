@@ -1242,6 +1242,7 @@ namespace ElleLix.HistClient.Database
                     // receives the marker "DesignModeSet" instead of a user message.
                     if (this.IsDesignMode())
                     {
+                        LogOffCommon();
                         statusMessage = "DesignModeSet";
                         return false;
                     }
@@ -1385,9 +1386,7 @@ namespace ElleLix.HistClient.Database
             {
                 string token = JsonWebToken.Decode(rawToken, string.Empty, false);
                 var tokenObj = JsonWebToken.JsonSerializer.Deserialize<Dictionary<string, object>>(token);
-                // The dictionary indexer throws KeyNotFoundException when the claim is missing
-                // entirely; only a present claim with a null value is skipped.
-                if (tokenObj != null && tokenObj["tenantid"] !=null)
+                if (tokenObj != null && tokenObj.ContainsKey("tenantid") && tokenObj["tenantid"] !=null)
                 {
                     tenantId = tokenObj["tenantid"].ToString();
                 }
@@ -1780,8 +1779,7 @@ namespace ElleLix.HistClient.Database
         public DataView GetProcessData(ArrayList tags, aaRetrievalOptions options, DateTime startTime, DateTime endTime)
         {
             // The thread culture is switched to en-US with ":" as the time separator while the
-            // query string is built. It is restored only on the non-null options path; returning
-            // null leaves the culture unchanged, which is harmless because it was never switched.
+            // query string is built, and restored on every way out.
             Thread savedThread = Thread.CurrentThread;
             CultureInfo cultureInfo = savedThread.CurrentCulture;
             CultureInfo enUs = new CultureInfo("en-US");
@@ -1791,35 +1789,41 @@ namespace ElleLix.HistClient.Database
                 savedThread.CurrentCulture = enUs;
             }
 
-            if (!object.Equals(options, null))
+            try
             {
-                DateTime actualStartTime = startTime;
-                ArrayList SQLMovingAverageColumnOrder = new ArrayList();
-                
-                //This function only creates the query string needed for moving averages. It does not execute the query.
-                //Execution happens below through GetCloudProcessData
-                options.GetProcessDataQueryString(this, tags, startTime, endTime, out SQLMovingAverageColumnOrder);
-
-                // Moving averages need earlier samples, so retrieval starts at MovingAvgStartTime
-                // instead of the requested start.
-                if (options.MovingAverageValues > 0)
+                if (!object.Equals(options, null))
                 {
-                    actualStartTime = options.MovingAvgStartTime;
-                }
-
-                DataView processData = GetCloudProcessData(options, tags, actualStartTime, endTime).DefaultView;
-                // A non-empty column order from the query builder means moving averages were
-                // requested and are computed client-side on the fetched rows.
-                if (SQLMovingAverageColumnOrder.Count > 0)
-                {
-                    // compute moving averages:
-                    options.ComputeMovingAverages(processData, SQLMovingAverageColumnOrder);
-                }
+                    DateTime actualStartTime = startTime;
+                    ArrayList SQLMovingAverageColumnOrder = new ArrayList();
                 
-                savedThread.CurrentCulture = cultureInfo;
-                return processData;
+                    //This function only creates the query string needed for moving averages. It does not execute the query.
+                    //Execution happens below through GetCloudProcessData
+                    options.GetProcessDataQueryString(this, tags, startTime, endTime, out SQLMovingAverageColumnOrder);
+
+                    // Moving averages need earlier samples, so retrieval starts at MovingAvgStartTime
+                    // instead of the requested start.
+                    if (options.MovingAverageValues > 0)
+                    {
+                        actualStartTime = options.MovingAvgStartTime;
+                    }
+
+                    DataView processData = GetCloudProcessData(options, tags, actualStartTime, endTime).DefaultView;
+                    // A non-empty column order from the query builder means moving averages were
+                    // requested and are computed client-side on the fetched rows.
+                    if (SQLMovingAverageColumnOrder.Count > 0)
+                    {
+                        // compute moving averages:
+                        options.ComputeMovingAverages(processData, SQLMovingAverageColumnOrder);
+                    }
+                
+                    return processData;
+                }
+                return null;
             }
-            return null;
+            finally
+            {
+                savedThread.CurrentCulture = cultureInfo;
+            }
         }
 
         public DataView GetAnnotations(IEnumerable tags, IEnumerable ignoredTags, DateTime startTime, DateTime endTime, bool publicUser, bool allUsers)

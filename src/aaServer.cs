@@ -1084,7 +1084,7 @@ namespace ElleLix.HistClient.Database
         /// </summary>
         public bool EventBlockCompatibleVersion
         {
-            get { return ServerVersion > EventBlockServerVersion; }
+            get { return ServerVersion >= EventBlockServerVersion; }
         }
 
         public bool Test(out string statusMessage)
@@ -1267,7 +1267,7 @@ namespace ElleLix.HistClient.Database
                         {
                             if (!string.Equals(m_primaryServerMachineName,m_PartnerForPrimayServer))
                             {
-                                m_serverList.UpdatePartner(m_primaryServerMachineName, m_PartnerForPrimayServer, m_bIsPrimaryPersist);
+                                m_serverList.UpdatePartner(this.Name, m_PartnerForPrimayServer, m_bIsPrimaryPersist);
                                 }
                         }
                         else
@@ -1992,13 +1992,18 @@ namespace ElleLix.HistClient.Database
             {
                 thread.CurrentCulture = englishCulture;
             }
-            if (! object.Equals(options, null))
+            try
             {
-                DataView dataView = options.GetProcessData(this, tags, startTime, endTime);
-                thread.CurrentCulture = previousCulture;
-                return dataView;
+                if (! object.Equals(options, null))
+                {
+                    return options.GetProcessData(this, tags, startTime, endTime);
+                }
+                return null;
             }
-            return null;
+            finally
+            {
+                thread.CurrentCulture = previousCulture;
+            }
         }
 
         public DataView GetAnnotations(

@@ -304,6 +304,11 @@ namespace ElleLix.HistClient.Database
 		[PermissionSet(SecurityAction.Demand, Name = "Execution")]
 		internal void AddPartner()
 		{
+			// A list created without persistence never writes.
+			if (m_persistenceFileName == null)
+			{
+				return;
+			}
 			m_persistenceFileName = aaXmlTools.ApplicationDataPath(null, "servers.xml");
 			if (string.IsNullOrEmpty(m_persistenceFileName))
 			{
@@ -460,7 +465,7 @@ namespace ElleLix.HistClient.Database
 
 				IServerInterface server = (IServerInterface) this.Items.GetValue(iIndex);
 
-				if (server != null  && server.UseHttp && server.LoggedOn)
+				if (server is aaHttpServer && server.UseHttp && server.LoggedOn)
 
 				{
 

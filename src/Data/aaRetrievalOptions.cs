@@ -72,7 +72,8 @@ namespace ElleLix.HistClient.Database
             StringBuilder query = new StringBuilder("SELECT ");
             if (RowLimit > 0)
             {
-                query.Append("TOP ").Append(RowLimit.ToString(inv)).Append(' ');
+                // The lead-in rows of the moving averages are fetched too and dropped afterwards.
+                query.Append("TOP ").Append((RowLimit + (interval > 0 ? extra : 0)).ToString(inv)).Append(' ');
             }
             query.Append("aaT=DateTime, aaN=TagName, aaDV=Value, aaSV=vValue, aaQ=OPCQuality, aaQD=QualityDetail, aaIQ=Quality, aaS=0, aaUnit=Unit FROM History")
                 .Append(" WHERE DateTime >= ").Append(aaSqlTools.SingleQuote(aaSqlTools.DateTimeToString(MovingAvgStartTime)))

@@ -53,6 +53,18 @@ namespace ElleLix.HistClient.Database.Tests
         }
 
         [Fact]
+        public void DesignModeDeclinesTheCloudSignInAndLeavesTheServerNotLoggedOn()
+        {
+            aaHttpServer server = (aaHttpServer)new aaServers(false).Add("CloudHist", true);
+            server.BaseURLAddress = "https://historian.tenant.com";
+            server.DesignMode = true;
+            string message;
+            Assert.False(server.LogOn(out message));
+            Assert.Equal("DesignModeSet", message);
+            Assert.Equal(aaServerState.NotLoggedOn, server.State);
+        }
+
+        [Fact]
         public void SettingsWithoutValueFailTheLogOn()
         {
             using (StandIn standIn = StandIn.Start("--settings-without-value"))
@@ -70,8 +82,7 @@ namespace ElleLix.HistClient.Database.Tests
         {
             aaHttpServer server = new aaHttpServer("CloudHist");
             Assert.Equal(string.Empty, server.GetTenantId(Jwt(new Dictionary<string, object> { { "tenantid", null } })));
-            // The claim's absence throws, as the comment in GetTenantId tells (its summary says it gives an empty string).
-            Assert.Throws<KeyNotFoundException>(() => server.GetTenantId(Jwt(new Dictionary<string, object> { { "sub", "user" } })));
+            Assert.Equal(string.Empty, server.GetTenantId(Jwt(new Dictionary<string, object> { { "sub", "user" } })));
             Assert.Throws<SecurityException>(() => server.GetTenantId("not a token"));
         }
 

@@ -115,10 +115,16 @@ namespace ElleLix.HistClient.Database.Tests
         public void SetAuthenticationTokenReachesLoggedOnOnPremisesServers()
         {
             aaHttpServer notLoggedOn = RestHistorian.Add(m_rest.Servers, "Idle", m_rest.StandIn.RestUrl);
+            // A logged-on SQL historian with UseHttp, listed before RestHist, gets no token and stops none.
+            aaServer sqlOverHttp = LoggedOnHttpSqlServer.AddHttpSqlServer(m_rest.StandIn, m_rest.Servers);
+            string message;
+            Assert.True(sqlOverHttp.LogOn(out message), message);
             m_rest.Servers.SetAuthenticationToken(TempProfile.Secure("token-1"));
             Assert.Equal("token-1", Server.LoggedOnToken);
             Assert.Null(notLoggedOn.LoggedOnToken);
             Assert.Single(Server.GetTags(Server, new aaFilter { TagType = aaFilterTagType.Discrete }));
+            sqlOverHttp.LogOff();
+            m_rest.Servers.Remove(sqlOverHttp);
             m_rest.Servers.Remove(notLoggedOn);
         }
 

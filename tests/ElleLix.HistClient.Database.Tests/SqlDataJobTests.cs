@@ -3,8 +3,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using ElleLix.AFCommonTypes;
 using ElleLix.HistClient.Util;
 using Xunit;
@@ -126,11 +128,41 @@ namespace ElleLix.HistClient.Database.Tests
             DataView delta = m_server.GetProcessData(flow, new aaRetrievalOptions { RetrievalMode = aaRetrievalMode.Delta, ValueDeadband = 0.2 }, Day, Day.AddHours(1));
             Assert.Equal(new[] { 0, 30, 40, 50 }, delta.Cast<DataRowView>().Select(r => (int)((DateTime)r["aaT"] - Day).TotalMinutes).ToArray());
             Assert.Equal(6, m_server.GetProcessData(tags, new aaRetrievalOptions { CycleCount = 5, RowLimit = 3 }, Day, Day.AddHours(4)).Count);
+            // The lead-in rows of a moving average do not count against the row limit.
+            Assert.Equal(3, m_server.GetProcessData(flow, new aaRetrievalOptions { CycleCount = 5, RowLimit = 3, MovingAverageValues = 2 }, Day, Day.AddHours(4)).Count);
 
             DataView average = m_server.GetProcessData(Tags("ReactorTemp"), new aaRetrievalOptions { CycleCount = 3, MovingAverageValues = 2 }, Day, Day.AddHours(2));
             double[] values = { ReactorTemp(Day), ReactorTemp(Day.AddHours(1)), ReactorTemp(Day.AddHours(2)) };
             Assert.Equal(new[] { values[0], (values[0] + values[1]) / 2, (values[1] + values[2]) / 2 },
                 average.Cast<DataRowView>().Select(r => (double)r["aaDV"]).ToArray());
+        }
+
+        [Fact]
+        public void ProcessHistoryGivesTheCallerItsCultureBackOnEveryWayOut()
+        {
+            CultureInfo caller = Thread.CurrentThread.CurrentCulture;
+            CultureInfo finnish = new CultureInfo("fi-FI");
+            Thread.CurrentThread.CurrentCulture = finnish;
+            try
+            {
+                Assert.Null(m_server.GetProcessData(Tags("ReactorTemp"), null, Day, Day.AddHours(1)));
+                Assert.Same(finnish, Thread.CurrentThread.CurrentCulture);
+                Assert.Null(new aaHttpServer("RestHist").GetProcessData(new ArrayList(), null, Day, Day.AddHours(1)));
+                Assert.Same(finnish, Thread.CurrentThread.CurrentCulture);
+                using (StandIn withoutHistory = StandIn.Start("--without-objects", "History"))
+                {
+                    aaServer server = withoutHistory.AddSqlServer(new aaServers(false));
+                    string message;
+                    Assert.True(server.LogOn(out message), message);
+                    Assert.ThrowsAny<Exception>(() => server.GetProcessData(new ArrayList { new aaTag("ReactorTemp", server) }, new aaRetrievalOptions(), Day, Day.AddHours(1)));
+                    Assert.Same(finnish, Thread.CurrentThread.CurrentCulture);
+                    server.LogOff();
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = caller;
+            }
         }
 
         [Fact]

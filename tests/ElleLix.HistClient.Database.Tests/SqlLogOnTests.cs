@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -173,6 +174,43 @@ namespace ElleLix.HistClient.Database.Tests
                 Assert.True(server.IsDualModeEnabled);
                 server.LogOff();
                 Assert.Contains("<partner NAME=\"HISTPARTNER," + paired.TdsPort + "\"", File.ReadAllText(profile.ServersXml));
+            }
+        }
+
+        [Fact]
+        public void ChangedPartnerIsUpdatedInServersXmlAndAListWithoutPersistenceWritesNothing()
+        {
+            using (TempProfile profile = new TempProfile())
+            using (StandIn paired = StandIn.Start("--partner", "otherpartner"))
+            {
+                aaServers servers = new aaServers(true);
+                aaServer server = paired.AddSqlServer(servers);
+                servers.Add("SavedA");
+                string saved = File.ReadAllText(profile.ServersXml);
+                aaServer unsaved = paired.AddSqlServer(new aaServers(false));
+                string message;
+                Assert.True(unsaved.LogOn(out message), message);
+                unsaved.LogOff();
+                Assert.Equal(saved, File.ReadAllText(profile.ServersXml));
+
+                File.WriteAllText(profile.ServersXml, Regex.Replace(saved, "(<server NAME=\"" + paired.SqlName + "\"[^>]*)/>", "$1 PERSIST_PRIMARY=\"TRUE\"><partner NAME=\"HISTPARTNER\"/></server>"));
+                Assert.True(server.LogOn(out message), message);
+                server.LogOff();
+                Assert.Contains("<partner NAME=\"OTHERPARTNER," + paired.TdsPort + "\"", File.ReadAllText(profile.ServersXml));
+            }
+        }
+
+        [Fact]
+        public void EventBlocksBeginAtVersion11_6_131()
+        {
+            using (StandIn first = StandIn.Start("--system-version", "11,6,131,0"))
+            {
+                aaServer server = first.AddSqlServer(new aaServers(false));
+                string message;
+                Assert.True(server.LogOn(out message), message);
+                Assert.True(server.EventBlockCompatibleVersion);
+                Assert.True(server.EventBlockStorageStatus);
+                server.LogOff();
             }
         }
 
