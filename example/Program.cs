@@ -44,8 +44,10 @@ namespace ElleLix.HistClient.Example
                 // the REST URL from the URL's settings, then the token on every request.
                 aaHttpServer http = (aaHttpServer)servers.Add(new Uri(args[1]).Host, true);
                 http.BaseURLAddress = args[1];
-                // Mono has no Windows (Negotiate) sign-in, so the on-premises requests carry the
-                // list's authentication token instead, as they do under single sign-on.
+                // Mono has no Windows (Negotiate) sign-in, so the on-premises requests carry a bearer
+                // header instead, as under single sign-on. Without a NameKey licence the logon does
+                // not copy the list's token, so the bearer is empty until SetAuthenticationToken;
+                // the stand-in's on-premises REST needs none.
                 http.AIMSSOEnabled = args[0] == "rest";
                 server = http;
                 next = 2;

@@ -31,18 +31,14 @@ namespace ElleLix.HistClient.Util
         }
 
         /// <summary>
-        /// The path of a file in the product's folder under the user's application-data folder
-        /// (in its sub-folder when one is given); the folder is created if missing.
+        /// The path of a file in the product's folder under the user's application-data folder; the
+        /// folder is created if missing. Every caller passes a null folder.
         /// </summary>
         public static string ApplicationDataPath(string folder, string fileName)
         {
             AssemblyProductAttribute product = (AssemblyProductAttribute)Attribute.GetCustomAttribute(typeof(aaXmlTools).Assembly, typeof(AssemblyProductAttribute));
             string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
                 product != null && !string.IsNullOrEmpty(product.Product) ? product.Product : DefaultProductFolder);
-            if (!string.IsNullOrEmpty(folder))
-            {
-                directory = Path.Combine(directory, folder);
-            }
             Directory.CreateDirectory(directory);
             return Path.Combine(directory, fileName);
         }
@@ -101,11 +97,7 @@ namespace ElleLix.HistClient.Util
         {
             string value = StringAttribute(name);
             bool result;
-            if (bool.TryParse(value, out result))
-            {
-                return result;
-            }
-            return value == "1" ? true : value == "0" ? false : defaultValue;
+            return bool.TryParse(value, out result) ? result : defaultValue;
         }
 
         public int IntAttribute(string name, int defaultValue)

@@ -1,8 +1,7 @@
 // Replacement for Microsoft.OData.Client (not served here): turns a LINQ query expression into an OData URL
-// ($filter with eq/ne/gt/ge/lt/le/and/or/toupper/tolower/contains, $orderby); captured values are evaluated here.
+// ($filter with eq/toupper/contains, Where clauses joined by and; $orderby); captured values are evaluated here.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -49,15 +48,11 @@ namespace Microsoft.OData.Client
             switch (call.Method.Name)
             {
                 case "Where":
-                    var where = (lambda.Body as BinaryExpression)?.NodeType == ExpressionType.OrElse ? "(" + Filter(lambda.Body, p) + ")" : Filter(lambda.Body, p);
-                    filters.Add(where);
+                    filters.Add(Filter(lambda.Body, p));
                     break;
                 case "OrderBy":
                 case "OrderByDescending":
                     orders.Clear();
-                    goto case "ThenBy";
-                case "ThenBy":
-                case "ThenByDescending":
                     orders.Add(Filter(lambda.Body, p) + (call.Method.Name.EndsWith("Descending") ? " desc" : ""));
                     break;
                 default:
@@ -82,19 +77,12 @@ namespace Microsoft.OData.Client
             }
             switch (e)
             {
-                case BinaryExpression b:
-                    string op = Operator(b.NodeType);
-                    return Operand(b.Left, p, b.NodeType) + " " + op + " " + Operand(b.Right, p, b.NodeType);
-                case UnaryExpression u when u.NodeType == ExpressionType.Convert || u.NodeType == ExpressionType.ConvertChecked:
-                    return Filter(u.Operand, p);
-                case UnaryExpression u when u.NodeType == ExpressionType.Not:
-                    return "not (" + Filter(u.Operand, p) + ")";
+                case BinaryExpression b when b.NodeType == ExpressionType.Equal:
+                    return Filter(b.Left, p) + " eq " + Filter(b.Right, p);
                 case MemberExpression m when m.Expression == p:
                     return m.Member.Name;
-                case MemberExpression m when m.Expression is MemberExpression:
-                    return Filter(m.Expression, p) + "/" + m.Member.Name;
-                case MethodCallExpression c when c.Object != null && c.Arguments.Count == 0 && (c.Method.Name == "ToUpper" || c.Method.Name == "ToLower"):
-                    return c.Method.Name.ToLowerInvariant() + "(" + Filter(c.Object, p) + ")";
+                case MethodCallExpression c when c.Object != null && c.Arguments.Count == 0 && c.Method.Name == "ToUpper":
+                    return "toupper(" + Filter(c.Object, p) + ")";
                 case MethodCallExpression c when c.Object != null && c.Object.Type == typeof(string) && c.Arguments.Count == 1 && c.Method.Name == "Contains":
                     return "contains(" + Filter(c.Object, p) + "," + Filter(c.Arguments[0], p) + ")";
                 case MethodCallExpression c when c.Object != null && c.Arguments.Count == 1 && c.Method.Name == "Equals":
@@ -103,49 +91,9 @@ namespace Microsoft.OData.Client
             throw new NotSupportedException("Filter expression not supported: " + e);
         }
 
-        private static string Operand(Expression e, ParameterExpression p, ExpressionType parent)
-        {
-            string text = Filter(e, p);
-            bool weaker = e.NodeType == ExpressionType.OrElse && parent != ExpressionType.OrElse
-                || e.NodeType == ExpressionType.AndAlso && parent != ExpressionType.AndAlso && parent != ExpressionType.OrElse;
-            return weaker ? "(" + text + ")" : text;
-        }
-
-        private static string Operator(ExpressionType type)
-        {
-            switch (type)
-            {
-                case ExpressionType.Equal: return "eq";
-                case ExpressionType.NotEqual: return "ne";
-                case ExpressionType.GreaterThan: return "gt";
-                case ExpressionType.GreaterThanOrEqual: return "ge";
-                case ExpressionType.LessThan: return "lt";
-                case ExpressionType.LessThanOrEqual: return "le";
-                case ExpressionType.AndAlso: return "and";
-                case ExpressionType.OrElse: return "or";
-            }
-            throw new NotSupportedException("Operator not supported: " + type);
-        }
-
         private static string Literal(object value)
         {
-            switch (value)
-            {
-                case null:
-                    return "null";
-                case bool b:
-                    return b ? "true" : "false";
-                case DateTime d:
-                    return d.ToString("o", CultureInfo.InvariantCulture);
-                case DateTimeOffset d:
-                    return d.ToString("o", CultureInfo.InvariantCulture);
-                case string _:
-                case Enum _:
-                    return "'" + value.ToString().Replace("'", "''") + "'";
-                case IFormattable f:
-                    return f.ToString(null, CultureInfo.InvariantCulture);
-            }
-            return "'" + value.ToString().Replace("'", "''") + "'";
+            return value == null ? "null" : "'" + value.ToString().Replace("'", "''") + "'";
         }
 
         private sealed class ParameterFinder : ExpressionVisitor

@@ -27,7 +27,8 @@ namespace ElleLix.HistClient.Database.Tests
         public aaServers Servers { get; }
         public aaHttpServer Server { get; }
 
-        /// <summary>An on-premises REST server of the list; Mono has no Negotiate sign-in, so it sends the list's token.</summary>
+        /// <summary>An on-premises REST server of the list; Mono has no Negotiate sign-in, so it sends a bearer header,
+        /// empty until SetAuthenticationToken (the stand-in's licence is not NameKey; its on-premises REST needs no token).</summary>
         public static aaHttpServer Add(aaServers servers, string name, string url)
         {
             aaHttpServer server = (aaHttpServer)servers.Add(name, true);

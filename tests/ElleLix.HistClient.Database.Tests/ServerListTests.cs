@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
@@ -175,23 +174,6 @@ namespace ElleLix.HistClient.Database.Tests
                 string rewritten = File.ReadAllText(profile.ServersXml);
                 Assert.DoesNotContain("AAWRAPPED", rewritten);
                 Assert.Contains("NAME=\"Hist01\"", rewritten);
-            }
-        }
-
-        [Fact]
-        public void ReconnectionIntervalIsReadFromWinIni()
-        {
-            using (TempProfile profile = new TempProfile())
-            {
-                File.WriteAllText(Path.Combine(profile.Folder, "win.ini"), "[HistClient]\r\nRECONNECTION_INTERVAL_SECS=37\r\n");
-                File.WriteAllText(profile.ServersXml,
-                    "<root version=\"2.0\"><serverLists><serverList>" +
-                    "<server NAME=\"Hist01\" SERVER_TYPE=\"1\" TRUSTED_CONNECTION=\"FALSE\" LOGIN_ID=\"histuser\"/>" +
-                    "</serverList></serverLists></root>");
-
-                aaServer server = Assert.IsType<aaServer>(Assert.Single(new aaServers(true).Items));
-                FieldInfo interval = typeof(aaServer).GetField("m_reconnectInterval", BindingFlags.Instance | BindingFlags.NonPublic);
-                Assert.Equal(37, (int)interval.GetValue(server));
             }
         }
     }

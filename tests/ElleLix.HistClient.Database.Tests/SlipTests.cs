@@ -4,7 +4,8 @@ using Xunit;
 namespace ElleLix.HistClient.Database.Tests
 {
     /// <summary>
-    /// The two mended slips of aaHttpServer (gaps.md Part A 5), on a server logged on to the stand-in's REST service.
+    /// Two mended slips of aaHttpServer: SetRestrictedGrpNode stored null for its own groups (it cast them to aaGroup),
+    /// and TriggerStateNotification reported no state to the list; on a server logged on to the stand-in's REST service.
     /// </summary>
     public class SlipTests : IClassFixture<RestHistorian>
     {
