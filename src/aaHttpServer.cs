@@ -396,9 +396,7 @@ namespace ElleLix.HistClient.Database
             {
                 if (!isOnPrem)
                 {
-                    // Cloud groups are created with the literal string "g.ParentID" as the parent.
-                    // The real ParentID is not read.
-                    groups = GetRestProxy().TagGroups.Select(g => new aaHttpGroup(this, g.GroupName, g.GroupID, "g.ParentID")).ToArray();
+                    groups = GetRestProxy().TagGroups.Select(g => new aaHttpGroup(this, g.GroupName, g.GroupID, g.ParentID)).ToArray();
                 }
                 else
                 {
@@ -1256,8 +1254,8 @@ namespace ElleLix.HistClient.Database
                     Task<string> token = GetToken();
 
                     // The token task is awaited by polling, with DoEvents pumping messages so the
-                    // sign-in dialog on this UI thread can run. If the task is cancelled, or never
-                    // reaches RanToCompletion or Faulted, this loop never exits.
+                    // sign-in dialog on this UI thread can run, until the sign-in completes, fails
+                    // or is cancelled.
                     do
                     {
                         Application.DoEvents();
@@ -1268,7 +1266,7 @@ namespace ElleLix.HistClient.Database
                             this.LoggedOnToken = this.logontoken;
                             break;
                         }
-                        else if (token.Status == TaskStatus.Faulted)
+                        else if (token.Status == TaskStatus.Faulted || token.Status == TaskStatus.Canceled)
                         {
                             throw new SecurityException("Invalid LoggedOnToken");
                         }
@@ -1478,8 +1476,8 @@ namespace ElleLix.HistClient.Database
                 try
                 {
                     string jsonResponseFromNchUri = streamReader.ReadToEnd();
-                    // If parsing fails, keyValues stays null and the foreach below throws
-                    // NullReferenceException. The error is not reported as "not located".
+                    // If parsing fails, keyValues stays null and the server is reported as not
+                    // located.
                     keyValues = serializer.Deserialize<Dictionary<string, string>>(jsonResponseFromNchUri);
 
                 }
@@ -1487,7 +1485,7 @@ namespace ElleLix.HistClient.Database
                 {
                     Logger.LogTrace("GetNCHUrl::Error occured while Reading: " + ex.ToString());
                 }
-                foreach (KeyValuePair<string, string> kvp in keyValues)
+                foreach (KeyValuePair<string, string> kvp in keyValues ?? new Dictionary<string, string>())
                 {
                     // Only the "Value" key is read. If the key appears in the response more than
                     // once, the last one wins.
@@ -1550,9 +1548,8 @@ namespace ElleLix.HistClient.Database
             var sysparam = GetRestProxy().SystemParameters.AddQueryOption("$filter", "Name eq 'LicenseServer'").Execute();
             if (sysparam != null)
             {
-                // FirstOrDefault on an empty result throws NullReferenceException when .Value is
-                // read. The null check above only guards the response object.
-                licenseserver = sysparam.FirstOrDefault().Value;
+                // An empty result, with no LicenseServer parameter, gives an empty string.
+                licenseserver = sysparam.FirstOrDefault()?.Value ?? String.Empty;
             }
             return licenseserver;
         }
@@ -2019,15 +2016,20 @@ namespace ElleLix.HistClient.Database
                 }
             }
 
-            // The [0] index throws when the view has no rows, which happens whenever
-            // CreateDataView returns an empty view.
-            DataRowView results = CreateDataView("SELECT Total=COUNT(*), " +
+            // CreateDataView has no SQL to run here and returns an empty view; the counts then
+            // stay zero.
+            DataView view = CreateDataView("SELECT Total=COUNT(*), " +
                             "Analogs=COUNT(CASE TagType WHEN " + ((int)aaTagType.Analog).ToString() + " THEN 1 ELSE NULL END), " +
                             "Discretes=COUNT(CASE TagType WHEN " + ((int)aaTagType.Discrete).ToString() + " THEN 1 ELSE NULL END), " +
                             "Strings=COUNT(CASE TagType WHEN " + ((int)aaTagType.String).ToString() + " THEN 1 ELSE NULL END), " +
                             "Events=COUNT(CASE TagType WHEN " + ((int)aaTagType.Event).ToString() + " THEN 1 ELSE NULL END), " +
                             "AnalogSummary=COUNT(CASE TagType WHEN " + ((int)aaTagType.AnalogSummary).ToString() + " THEN 1 ELSE NULL END) " +
-                            "FROM Tag" + ((0 < terms.Length) ? (" WHERE TagName IN (" + terms + ")") : string.Empty))[0];
+                            "FROM Tag" + ((0 < terms.Length) ? (" WHERE TagName IN (" + terms + ")") : string.Empty));
+            if (0 == view.Count)
+            {
+                return counts;
+            }
+            DataRowView results = view[0];
             counts[(int)aaTagType.Total] = (int)results["Total"];
             counts[(int)aaTagType.Analog] = (int)results["Analogs"];
             counts[(int)aaTagType.Discrete] = (int)results["Discretes"];
@@ -2452,9 +2454,9 @@ namespace ElleLix.HistClient.Database
             {
                 try
                 {
-                    // All tags are downloaded and then filtered in memory. Every page after the
-                    // first continuation is ignored.
-                    IEnumerable<Tag> filteredTag = GetRestProxy().Tags.Execute().Where(t => tagNames.Contains(t.FQN));
+                    // Each tag is asked for by its FQN, as GetTag does, in the order of the list.
+                    var proxy = GetRestProxy();
+                    IEnumerable<Tag> filteredTag = tagNames.SelectMany(tagName => proxy.Tags.Where(t => t.FQN == EncodeKeyValue(tagName)));
                     foreach (var tag in filteredTag)
                     {
 

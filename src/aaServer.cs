@@ -781,7 +781,7 @@ namespace ElleLix.HistClient.Database
                     }
                     else
                     {
-                        if((ServerVersion.Major >= 23) && (ServerVersion.Minor >= 1))
+                        if(ServerVersion >= new Version(s_historianVersion))
                         {
                             return true;
                         }
@@ -1566,9 +1566,12 @@ namespace ElleLix.HistClient.Database
             }
         }
 
+        // This and SetRegionalLanguage run on the connect thread of LogOn; the thread that waits
+        // for it holds the connection lock for them.
         private string GetSQLLanguage(int lcid)
         {
-            return ExecuteSingleStringValueCommand("SELECT name FROM syslanguages WHERE lcid = " + lcid);
+            DataView dataView = CreateDataViewNoLock("SELECT name FROM syslanguages WHERE lcid = " + lcid);
+            return dataView.Count > 0 ? (string)dataView[0][0] : "";
         }
 
         private void SetRegionalLanguage()
@@ -1594,7 +1597,7 @@ namespace ElleLix.HistClient.Database
 
                 if (!String.IsNullOrEmpty(sqlLanguage))
                 {
-                    ExecuteSingleStringValueCommand("Set Language N'" + sqlLanguage + "'");
+                    CreateDataViewNoLock("Set Language N'" + sqlLanguage + "'");
                 }
             }
             catch (Exception e)
@@ -2014,9 +2017,12 @@ namespace ElleLix.HistClient.Database
             bool publicUser,
             bool allUsers)
         {
-            int userKey = GetUserKeyNoLock();
-            string commandText = aaSqlTools.GetAnnotationsQueryString(this, tags, ignoredTags, startTime, endTime, publicUser, allUsers, userKey);
-            return CreateDataViewNoLock(commandText);
+            lock (m_connectionLock)
+            {
+                int userKey = GetUserKeyNoLock();
+                string commandText = aaSqlTools.GetAnnotationsQueryString(this, tags, ignoredTags, startTime, endTime, publicUser, allUsers, userKey);
+                return CreateDataViewNoLock(commandText);
+            }
         }
 
         public int AddAnnotation(aaTag tag, DateTime startTime, bool publicUser, string content)
@@ -2223,7 +2229,7 @@ namespace ElleLix.HistClient.Database
                     if (this.IsVersion20Major1MinorOrHigher)
                     {
                         string commandString = "EXEC dbo.aaEngineeringUnitSelectSameDimension " + aaSqlTools.SingleQuote(inputEngineeringUnit);
-                        DataView dataView = CreateDataViewNoLock(commandString);
+                        DataView dataView = CreateDataView(commandString);
                         if (dataView != null && dataView.Count > 0)
                         {
                             foreach (DataRowView drv in dataView)
@@ -2929,7 +2935,7 @@ namespace ElleLix.HistClient.Database
             }
             catch (Exception ex)
             {
-                CheckForClosed();
+                Task.Factory.StartNew(() => CheckForClosed());
                 throw ex;
             }
             finally
@@ -2957,7 +2963,7 @@ namespace ElleLix.HistClient.Database
             }
             catch (Exception ex)
             {
-                CheckForClosed();
+                Task.Factory.StartNew(() => CheckForClosed());
                 throw ex;
             }
             finally
@@ -2992,7 +2998,7 @@ namespace ElleLix.HistClient.Database
             }
             catch (Exception ex)
             {
-                CheckForClosed();
+                Task.Factory.StartNew(() => CheckForClosed());
                 throw ex;
             }
             finally
@@ -3003,7 +3009,7 @@ namespace ElleLix.HistClient.Database
 
         private void CheckForClosed()
         {
-            if (LoggedOn && m_connection.State != ConnectionState.Open)       // FogBugz 235173 & 232728
+            if (LoggedOn && m_connection != null && m_connection.State != ConnectionState.Open)       // FogBugz 235173 & 232728
             {
                 string serverName = Name;
                 if (m_bIsDualEnabled)

@@ -78,6 +78,8 @@ namespace ElleLix.HistClient.Database
 
 		private bool						m_enableInTouchHistory; // Option to disable InTouch history
 
+		private bool						m_readingList; // Set while ReadListFromFile adds the servers it reads
+
 
 
 		//Auth Authentication Token
@@ -157,9 +159,10 @@ namespace ElleLix.HistClient.Database
 
 
 
-					// Each server read goes through AddServer, which rewrites the file. Loading
-					// five servers saves the file five times. Any failure leaves the list with
-					// whatever was read so far, and no exception leaves the constructor.
+					// Each server read goes through AddServer, which does not write the file while
+					// it is read, so entries skipped or failing to load stay in it. Any failure
+					// leaves the list with whatever was read so far, and no exception leaves the
+					// constructor.
 					ReadListFromFile();
 
 				}
@@ -310,7 +313,7 @@ namespace ElleLix.HistClient.Database
 				return;
 			}
 			m_persistenceFileName = aaXmlTools.ApplicationDataPath(null, "servers.xml");
-			if (string.IsNullOrEmpty(m_persistenceFileName))
+			if (!File.Exists(m_persistenceFileName))
 			{
 				XmlDocument newDocument = new XmlDocument();
 				FileIOPermission permision = new FileIOPermission(FileIOPermissionAccess.AllAccess, m_persistenceFileName);
@@ -418,7 +421,7 @@ namespace ElleLix.HistClient.Database
 
 		{
 
-			get { return null; }
+			get { return m_servers; }
 
 		}
 		#endregion
@@ -1158,8 +1161,8 @@ namespace ElleLix.HistClient.Database
 
 		{
 
-			// A list created without persistence never writes.
-			if (m_persistenceFileName == null)
+			// A list created without persistence never writes, nor does a list reading its file.
+			if (m_persistenceFileName == null || m_readingList)
 
 			{
 
@@ -1431,6 +1434,8 @@ namespace ElleLix.HistClient.Database
 
 					{
 
+						m_readingList = true;
+
 						foreach (XmlNode s in serverList.SelectNodes("server"))
 
 						{
@@ -1471,6 +1476,8 @@ namespace ElleLix.HistClient.Database
 			finally
 
 			{
+
+				m_readingList = false;
 
 				CodeAccessPermission.RevertAssert();
 

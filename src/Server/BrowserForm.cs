@@ -76,9 +76,8 @@ namespace ElleLix.HistClient.Database.Server
             {
                w.ScriptErrorsSuppressed = true;
                w.Hide();
+               w.Navigate(this.signoutUrl, "", null, this.HttpHeader);
             }));
-
-            w.Navigate(this.signoutUrl, "", null, this.HttpHeader);
 
             // Navigation is not awaited; this gives the sign-out page time before cookies are
             // cleared.
@@ -86,8 +85,10 @@ namespace ElleLix.HistClient.Database.Server
 
             this.ClearCookiesAndClose(w);
          }
-         catch (Exception)
+         catch (Exception ex)
          {
+            ElleLix.Diagnostics.Logger.LogWarning("BrowserForm sign-out: " + ex.ToString());
+            this.ClearCookiesAndClose(w);
          }
       }
 

@@ -1,5 +1,6 @@
 // Stand-in for the cloud sign-in SDK (not to be had here): a sign-in service that shows no dialog and answers at
-// once an unsigned JWT (alg "none") with aud = Audience, azp = ClientId and tenantid from HISTCLIENT_TENANT_ID.
+// once an unsigned JWT (alg "none") with aud = Audience, azp = ClientId and tenantid from HISTCLIENT_TENANT_ID, or,
+// with HISTCLIENT_SIGNIN_CANCELLED set, ends the sign-in cancelled, as a user closing the dialog does.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -21,6 +22,11 @@ namespace Aveva.Connect.Sdk.Authentication
         /// </summary>
         public const string TenantIdVariable = "HISTCLIENT_TENANT_ID";
 
+        /// <summary>
+        /// Environment variable that, when set, cancels every sign-in.
+        /// </summary>
+        public const string CancelVariable = "HISTCLIENT_SIGNIN_CANCELLED";
+
         private readonly LoginDialogOptions options;
 
         public UserConnection(LoginDialogOptions options, HttpClient httpClient, LoginDialog loginDialog,
@@ -30,10 +36,16 @@ namespace Aveva.Connect.Sdk.Authentication
         }
 
         /// <summary>
-        /// An access token for the options' audience; the task is already complete.
+        /// An access token for the options' audience; the task is already complete, or cancelled.
         /// </summary>
         public Task<string> GetAccessTokenAsync()
         {
+            if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable(CancelVariable)))
+            {
+                var cancelled = new TaskCompletionSource<string>();
+                cancelled.SetCanceled();
+                return cancelled.Task;
+            }
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var claims = new Dictionary<string, object>
             {

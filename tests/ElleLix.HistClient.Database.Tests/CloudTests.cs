@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Security;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using ElleLix.AFCommonTypes;
 using ElleLix.HistClient.Util;
@@ -62,6 +63,26 @@ namespace ElleLix.HistClient.Database.Tests
             Assert.False(server.LogOn(out message));
             Assert.Equal("DesignModeSet", message);
             Assert.Equal(aaServerState.NotLoggedOn, server.State);
+        }
+
+        [Fact]
+        public void CancelledSignInFailsTheLogOn()
+        {
+            aaHttpServer server = (aaHttpServer)new aaServers(false).Add("CloudHist", true);
+            server.BaseURLAddress = "https://historian.tenant.com";
+            Environment.SetEnvironmentVariable("HISTCLIENT_SIGNIN_CANCELLED", "1");
+            try
+            {
+                string message = null;
+                Task<bool> logOn = Task.Run(() => server.LogOn(out message));
+                Assert.True(logOn.Wait(TimeSpan.FromSeconds(20)), "the logon waits for the cancelled sign-in");
+                Assert.False(logOn.Result);
+                Assert.Equal("Invalid LoggedOnToken", message);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HISTCLIENT_SIGNIN_CANCELLED", null);
+            }
         }
 
         [Fact]

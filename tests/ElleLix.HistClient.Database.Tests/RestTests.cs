@@ -172,7 +172,10 @@ namespace ElleLix.HistClient.Database.Tests
             Assert.Equal((byte)aaInterpolationType.Linear, temp["InterpolationType"]);
             Assert.Equal("Temperature", temp["Dimension"]);
             Assert.Empty(Server.GetTag("NoSuchTag"));
-            Assert.Equal(new[] { "FlowRate", "PumpRunning" }, Names(Server.GetTagsDetails(new List<string> { "PumpRunning", "FlowRate", "NoSuchTag" })));
+            Assert.Equal(new[] { "PumpRunning", "FlowRate", "BatchName" }, Names(Server.GetTagsDetails(new List<string> { "PumpRunning", "FlowRate", "NoSuchTag", "BatchName" })));
+            // The REST service runs no SQL: the counts of a list or of all tags stay zero.
+            Assert.Equal(new int[8], Server.CountTags(null));
+            Assert.Equal(new int[8], Server.CountTags(new[] { "ReactorTemp" }));
             Assert.Equal(aaTagType.String, m_rest.Servers.CreateTag(Server.Name, "BatchName", false).TypeAsTagType);
         }
 

@@ -155,6 +155,7 @@ namespace ElleLix.HistClient.Database.Tests
                 File.WriteAllText(profile.ServersXml, xml);
                 aaServers withoutLgh = new aaServers(true, false);
                 aaHttpServer rest = Assert.IsType<aaHttpServer>(Assert.Single(withoutLgh.Items));
+                Assert.Contains("NAME=\"Lgh01\"", File.ReadAllText(profile.ServersXml));
                 Assert.Equal(30, rest.TokenDurationInDays);
                 Assert.Equal("odata/v4", rest.VirtualDirectoryName);
             }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ElleLix.HistClient.Database.Tests
@@ -52,7 +53,11 @@ namespace ElleLix.HistClient.Database.Tests
             servers.OnServerStateChange += (s, e) => states.Add(e.State);
             string message;
 
+            // The logon does not wait out its connection time-out.
+            server.LoginTimeout = 10;
+            Stopwatch logOnTime = Stopwatch.StartNew();
             Assert.True(server.LogOn(out message), message);
+            Assert.InRange(logOnTime.ElapsedMilliseconds, 0, 5000);
             Assert.Equal(new[] { aaServerState.LoggingOn, aaServerState.LoggedOn }, states.Skip(states.Count - 2).ToArray());
             Assert.Contains("HISTSTANDIN", message);
             server.LogOff();
@@ -266,6 +271,34 @@ namespace ElleLix.HistClient.Database.Tests
                     Assert.Equal(new[] { aaServerState.LoggedOff, aaServerState.LoggingOn, aaServerState.LoggedOn }, states.Skip(states.Count - 3).ToArray());
                 }
                 Assert.Equal(8, server.CountTags(null)[0]);
+                server.LogOff();
+            }
+        }
+
+        [Fact]
+        public void QueryFailingUnderTheConnectionLockWhileALogOnWaitsForItThrowsWithoutDeadlock()
+        {
+            using (StandIn standIn = StandIn.Start())
+            {
+                aaServer server = standIn.AddSqlServer(new aaServers(false));
+                string message;
+                Assert.True(server.LogOn(out message), message);
+                standIn.Stop();
+                // The second logon holds the logon lock and waits for the connection lock that the query holds.
+                Thread logOn = new Thread(() => server.LogOn(out message)) { IsBackground = true };
+                Task<Exception> query = Task.Run(() =>
+                {
+                    lock (server.ConnectionLock)
+                    {
+                        logOn.Start();
+                        Thread.Sleep(1000);
+                        return Record.Exception(() => server.ExecuteNonQuery("SET NOCOUNT ON"));
+                    }
+                });
+                Assert.True(query.Wait(TimeSpan.FromSeconds(20)), "the query and the logon wait for each other");
+                Assert.NotNull(query.Result);
+                Assert.True(logOn.Join(TimeSpan.FromSeconds(20)));
+                Assert.False(server.LoggedOn);
                 server.LogOff();
             }
         }
