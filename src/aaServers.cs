@@ -225,10 +225,10 @@ namespace ElleLix.HistClient.Database
 							// names.
 							if (string.Equals(node.Attributes["NAME"].Value, primaryServerName))
 							{
-								XmlNode page = node.SelectSingleNode("partner");
-								if (page != null)
+								XmlNode partnerNode = node.SelectSingleNode("partner");
+								if (partnerNode != null)
 								{
-									partnerServerName = page.Attributes["NAME"].Value;
+									partnerServerName = partnerNode.Attributes["NAME"].Value;
 									Logger.LogInfo("Partner server name found : " + partnerServerName);
 									break;
 								}
@@ -282,10 +282,10 @@ namespace ElleLix.HistClient.Database
 							{
 								node.Attributes["PERSIST_PRIMARY"].Value = "FALSE";
 							}
-							XmlNode page = node.SelectSingleNode("partner");
-							if (page != null)
+							XmlNode partnerNode = node.SelectSingleNode("partner");
+							if (partnerNode != null)
 							{
-								page.Attributes["NAME"].Value = partnerServerName;
+								partnerNode.Attributes["NAME"].Value = partnerServerName;
 							}
 							else
 							{
@@ -903,9 +903,7 @@ namespace ElleLix.HistClient.Database
 
 		{
 
-			IServerInterface[] v = this.Items;
-
-			foreach (IServerInterface serverInterface in v)
+			foreach (IServerInterface serverInterface in this.Items)
 
 			{
 

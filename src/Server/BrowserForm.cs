@@ -16,17 +16,17 @@ namespace ElleLix.HistClient.Database.Server
       private readonly Action<string> action;
       private readonly string returnUrl;
       private readonly string signoutUrl;
-      private readonly string stringOutCompleteUrl;
+      private readonly string signoutCompleteUrl;
       private System.ComponentModel.IContainer components;
       private bool cookiesCleared;
       private bool inSignoutMode;
 
-      public BrowserForm(string returnUrl, string signoutUrl, string stringOutCompleteUrl, Action<string> action)
+      public BrowserForm(string returnUrl, string signoutUrl, string signoutCompleteUrl, Action<string> action)
       {
          this.InitializeComponent();
          this.returnUrl = returnUrl;
          this.signoutUrl = signoutUrl;
-         this.stringOutCompleteUrl = stringOutCompleteUrl;
+         this.signoutCompleteUrl = signoutCompleteUrl;
          this.action = action;
       }
 
@@ -118,7 +118,7 @@ namespace ElleLix.HistClient.Database.Server
                return;
             }
             Label.Show();
-            PictureBox.Image = (Image)Resources.Animation;
+            PictureBox.Image = Resources.Animation;
             PictureBox.BringToFront();
 
             // The return page must contain a PRE element; its first one carries the text handed
