@@ -53,7 +53,7 @@ namespace ElleLix.HistClient.Database
             m_password = aaUtilities.StringToSecureConvt(aaServerConstants.DEFAULTPASSWORD);
             m_StartPathWhenRestricted = "";
             m_bRestrictedMode = false;
-            m_reconnectInterval = 120;
+            m_reconnectInterval = m_defaultReconnectInterval;
             m_useHttp = false;
             m_baseAddress = aaServerConstants.DEFAULTBASEURLADDRESS;
             m_virtualDirectoryName = aaServerConstants.DEFAULTVIRTUALDIRECTORYNAME;
@@ -104,7 +104,7 @@ namespace ElleLix.HistClient.Database
             m_username = xml.StringAttribute("LOGIN_ID", "sa");
             m_bCredentialsSet = true;
             m_retainPassword = xml.BoolAttribute("RETAIN_PASSWORD", false);
-            m_password = xml.PasswordAttribute("PASSWORD", (SecureString)null, true);
+            m_password = xml.PasswordAttribute("PASSWORD", null, true);
             m_connectionTimeout = xml.IntAttribute("CONNECTION_TIMEOUT", 15);
             m_queryTimeout = xml.IntAttribute("QUERY_TIMEOUT", 15);
             m_domain = xml.StringAttribute("DOMAIN", "");
@@ -613,14 +613,14 @@ namespace ElleLix.HistClient.Database
                         m_iServerIsCaseSensitive = -1;
                     }
                 }
-                bool garbageWorkaround = true;
+                bool isCaseSensitive = true;
                 switch (m_iServerIsCaseSensitive)
                 {
-                    case 0: garbageWorkaround = false; break;
+                    case 0: isCaseSensitive = false; break;
                     case -1: break;       // unchanged
                     case 1: break;        // unchanged
                 }
-                return garbageWorkaround;
+                return isCaseSensitive;
             }
         }
 
@@ -1327,7 +1327,7 @@ namespace ElleLix.HistClient.Database
         [PermissionSet(SecurityAction.Demand, Name = "Execution")]
         private bool LogOn(out string statusMessage, int connectionTimeout, bool doDBCheck)
         {
-            bool startthreadwithPartnerName = GetPartnerServerName();
+            bool isPartnerConfigured = GetPartnerServerName();
             Cursor previousCursor = Cursor.Current;
             Cursor.Current = Cursors.WaitCursor;
             m_dbCheck = doDBCheck;
@@ -1506,7 +1506,7 @@ namespace ElleLix.HistClient.Database
                 DisableReconnection();
                 m_bIsDualEnabled = false;
                 m_reconnectInterval = ReadReconnectIntervalFromWinIni();
-                UpdatePartnerFromPrimaryServer(startthreadwithPartnerName);
+                UpdatePartnerFromPrimaryServer(isPartnerConfigured);
 
                 m_iNumberOfRetries = 0;
                 this.UpdateTagList();
@@ -1657,10 +1657,10 @@ namespace ElleLix.HistClient.Database
                 bool isServer10Pt2 = false;
                 try
                 {
-                    string name = SystemVersion;
-                    if (!string.IsNullOrWhiteSpace(name))
+                    string systemVersion = SystemVersion;
+                    if (!string.IsNullOrWhiteSpace(systemVersion))
                     {
-                        Version serverVersion = new Version(name.Replace(",", "."));
+                        Version serverVersion = new Version(systemVersion.Replace(",", "."));
                         if (serverVersion >= new Version("10.0.0.0") && serverVersion < new Version("10.5.0.0"))
                         {
                             isServer10Pt2 = true;
@@ -1849,8 +1849,8 @@ namespace ElleLix.HistClient.Database
             {
                 // FogBugz 211998
                 // FogBugz 236902
-                List<aaTag> derivedTags = (from aaTag t in tags where t.TypeAsTagType != aaTagType.DiscreteDerived select t).ToList();
-                if (derivedTags.Count() == 0)
+                List<aaTag> nonDerivedTags = (from aaTag t in tags where t.TypeAsTagType != aaTagType.DiscreteDerived select t).ToList();
+                if (nonDerivedTags.Count() == 0)
                 {
                     //create an empty data view object, with a table of 0 rows.
                     DataTable table = new DataTable();
