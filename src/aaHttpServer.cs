@@ -374,12 +374,12 @@ namespace ElleLix.HistClient.Database
         private bool IsDesignMode()
         {
             //List of processes in Design Mode currently        
-            String[] ApplicationTesterit = { "aaide", "wm" };
+            String[] designModeProcesses = { "aaide", "wm" };
             string currentProcess = Process.GetCurrentProcess().ProcessName.ToLower();
             Logger.LogTrace("HttpServer:IsDesignMode - Current Process: " + currentProcess);
             // The check asks whether a design-mode name contains the current process name, not the
             // reverse. An empty process name would therefore match.
-            if (ApplicationTesterit.Any(s => s.Contains(currentProcess) ) || DesignMode)
+            if (designModeProcesses.Any(s => s.Contains(currentProcess) ) || DesignMode)
             {
                 //Application Testers GIE Builder, Data Explorer in Designmode
                 return true;
@@ -418,7 +418,7 @@ namespace ElleLix.HistClient.Database
        
         public IServerInterface GetServer()
         {
-            return (IServerInterface)this;
+            return this;
         }
 
         public IGroup GetRestrictedGrpNode()
@@ -829,8 +829,7 @@ namespace ElleLix.HistClient.Database
         {
             get
             {
-                int offset = 0;
-                return offset;
+                return 0;
             }
         }
 
@@ -1404,8 +1403,7 @@ namespace ElleLix.HistClient.Database
         {
 
             //Makes the URL from the BaseURLAddress.
-            string url = this.BaseURLAddress + "/Historian/v2/";
-            RestProxyURL = url;
+            RestProxyURL = this.BaseURLAddress + "/Historian/v2/";
         }
 
         /// <summary>
@@ -1599,15 +1597,13 @@ namespace ElleLix.HistClient.Database
 
         private System.Drawing.Color PrepareColor(string strColor)
         {
-            Color color = Color.Empty;
             // The colour is parsed as hex after every "#" is removed. BitConverter on
             // little-endian machines puts the low byte first, so bytes 2, 1 and 0 become R, G and
             // B, and alpha is always 255. For example, "#FF8000" gives 0x00FF8000, which becomes
             // R=255, G=128, B=0.
             Byte[] colorBytes = BitConverter.GetBytes(Convert.ToInt32(strColor.Replace("#", ""), 16));
 
-            Color value = Color.FromArgb(255, (int)colorBytes[2], (int)colorBytes[1], (int)colorBytes[0]);
-            return value;
+            return Color.FromArgb(255, colorBytes[2], colorBytes[1], colorBytes[0]);
         }
 
         /// <summary>
@@ -2126,8 +2122,7 @@ namespace ElleLix.HistClient.Database
         /// </summary>
         public string CreateCursorNoLock(string sqlQuery)
         {
-            string str = "";
-            return str;
+            return "";
         }
 
 
@@ -2186,9 +2181,7 @@ namespace ElleLix.HistClient.Database
         [PermissionSet(SecurityAction.Demand, Name = "Execution")]
         public DataView CreateDataViewNoLock(string commandText)
         {
-            DataView returnDataView = new DataView();
-
-            return returnDataView; 
+            return new DataView();
         }
 
         /// <summary>
@@ -2593,26 +2586,26 @@ namespace ElleLix.HistClient.Database
         {
             const string HistKey = "HistClient";
             const string RECONNECTION_INTERVAL_SECS = "RECONNECTION_INTERVAL_SECS";
-            StringBuilder filePathInfo = new StringBuilder(6);
+            StringBuilder intervalBuffer = new StringBuilder(6);
             // Reads RECONNECTION_INTERVAL_SECS from the [HistClient] section of win.ini with a
             // 6-character buffer, so at most 5 digits are read. The fallback is "120".
             uint retVal = NativeMethods.GetProfileString(HistKey, RECONNECTION_INTERVAL_SECS, "120",
-                                       filePathInfo, (uint)filePathInfo.Capacity);
+                                       intervalBuffer, (uint)intervalBuffer.Capacity);
             //Failure or Concluded Client is 5.0 or pre-Win2K
             if (retVal >= 1)
             {
-               int retVal2;
-                string reconnectionIntervalStr = filePathInfo.ToString();
+               int reconnectionInterval;
+                string reconnectionIntervalStr = intervalBuffer.ToString();
 
-                if (Int32.TryParse(reconnectionIntervalStr, out retVal2))
+                if (Int32.TryParse(reconnectionIntervalStr, out reconnectionInterval))
                 {
                     //Imagine a client accidently setting value to 9999999999.9999. Our int.Parse
                     //would have passed but result would be wrong. So lets validate for bounds
                     //as well..
-                    if (retVal2 >= 1 && retVal2 <= 9999)
+                    if (reconnectionInterval >= 1 && reconnectionInterval <= 9999)
                     {
-                        Logger.LogTrace(string.Format(CultureInfo.CurrentCulture, "{0} value is set to {1} seconds", RECONNECTION_INTERVAL_SECS, retVal2));
-                        return retVal2;
+                        Logger.LogTrace(string.Format(CultureInfo.CurrentCulture, "{0} value is set to {1} seconds", RECONNECTION_INTERVAL_SECS, reconnectionInterval));
+                        return reconnectionInterval;
                     }
 
                 }
@@ -2704,9 +2697,7 @@ namespace ElleLix.HistClient.Database
         [PermissionSet(SecurityAction.Demand, Name = "Execution")]
         private DataView CreateDataViewNoLock(string commandText, bool ignoreZeroRowCountException)
         {
-            DataView view =new DataView();
-
-            return view;
+            return new DataView();
         }
 
 
@@ -3160,17 +3151,17 @@ namespace ElleLix.HistClient.Database
             return keyValue;
         }
 
-        private static string GetWebDateTime(DateTime startTime)
+        private static string GetWebDateTime(DateTime time)
         {
             // A round-trip ISO 8601 string is produced. "Z" is appended only when the string has
             // none. A local DateTime already ends with an offset such as "+02:00", so "Z" is still
             // appended after it.
-            string startTimeWeb = startTime.ToString("o");
-            if (!startTimeWeb.EndsWith("Z"))
+            string webTime = time.ToString("o");
+            if (!webTime.EndsWith("Z"))
             {
-                startTimeWeb = startTimeWeb + "Z";
+                webTime = webTime + "Z";
             }
-            return startTimeWeb;
+            return webTime;
         }
 
         private static void AddProcessDataToTable(DataTable table, QueryOperationResponse<ProcessValue> response, string tagAlias)
@@ -3239,7 +3230,7 @@ namespace ElleLix.HistClient.Database
             dataRow["TagType"] = (int)tagType;
             dataRow["DateCreated"] = DateTime.Now;
             dataRow["Description"] = tag.Description;
-            dataRow["StorageType"] = (int)1;
+            dataRow["StorageType"] = 1;
             // Only analog tags carry engineering units and ranges, and the raw and EU ranges both
             // use the tag's EngUnit limits. Other types get a single space or 0.
             dataRow["EU"] = (tagType == aaTagType.Analog) ? tag.EngUnit : " ";
@@ -3342,8 +3333,7 @@ namespace ElleLix.HistClient.Database
                     // On premises, the group must be an aaHttpGroup. Any other group type gives
                     // null and throws when Key is read.
                     aaHttpGroup httpGroup = group as aaHttpGroup;
-                    var result = container.TagGroups.ByKey(httpGroup.Key);
-                    tags = result.Tags;
+                    tags = container.TagGroups.ByKey(httpGroup.Key).Tags;
                 }
                 else
                 {
@@ -3379,8 +3369,7 @@ namespace ElleLix.HistClient.Database
                 IQueryable<TagGroup> collection;
                 if (!string.IsNullOrEmpty(groupID))
                 {
-                    IQueryable<TagGroup> cTagGroups = tagGroups.ByKey(groupID).Groups.OrderBy(t => t.GroupName);
-                    collection = cTagGroups;
+                    collection = tagGroups.ByKey(groupID).Groups.OrderBy(t => t.GroupName);
                 }
                 else
                 {
