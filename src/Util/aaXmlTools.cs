@@ -95,9 +95,8 @@ namespace ElleLix.HistClient.Util
 
         public bool BoolAttribute(string name, bool defaultValue)
         {
-            string value = StringAttribute(name);
             bool result;
-            return bool.TryParse(value, out result) ? result : defaultValue;
+            return bool.TryParse(StringAttribute(name), out result) ? result : defaultValue;
         }
 
         public int IntAttribute(string name, int defaultValue)
