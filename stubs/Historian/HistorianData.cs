@@ -125,8 +125,8 @@ public sealed class SqlLanguage
     public string Alias { get; set; }
 }
 
-/// <summary>The server's time zone: RegistryName is what the TimeZone table and S20 give (a zone id of this
-/// machine); StandardName is the zone's standard name, the registry's StandardName value.</summary>
+/// <summary>The server's time zone: RegistryName is what the TimeZone table and the library's xp_regread batch give
+/// (a zone id of this machine); StandardName is the zone's standard name, the registry's StandardName value.</summary>
 public sealed class TimeZoneSetting
 {
     public string RegistryName { get; set; }

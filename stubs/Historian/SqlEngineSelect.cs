@@ -299,7 +299,7 @@ public sealed partial class SqlEngine
         {
             Expr a = Compile(session, m.Groups[1].Value, index, columns), b = Compile(session, m.Groups[2].Value, index, columns);
             return new Expr(SqlType.Int, r => a.Eval(r) is DateTime x && b.Eval(r) is DateTime y
-                ? (object)(int)(y.Ticks / TimeSpan.TicksPerMinute - x.Ticks / TimeSpan.TicksPerMinute) : null);
+                ? (int)(y.Ticks / TimeSpan.TicksPerMinute - x.Ticks / TimeSpan.TicksPerMinute) : null);
         }
         if (Regex.IsMatch(e, @"^@@SERVERNAME$", Ci))
         {

@@ -8,7 +8,7 @@ namespace Historian;
 internal sealed class TdsWriter
 {
     private static readonly byte[] Latin1General = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-    private static readonly DateTime SqlEpoch = new DateTime(1900, 1, 1);
+    internal static readonly DateTime SqlEpoch = new DateTime(1900, 1, 1);
     private readonly MemoryStream m = new MemoryStream();
 
     public byte[] ToArray() => m.ToArray();
@@ -281,7 +281,7 @@ internal sealed class TdsReader
             case 0x6D: return length == 4 ? BitConverter.ToSingle(d, at) : (object)BitConverter.ToDouble(d, at);
             case 0x28: return DateTime.MinValue.AddDays(d[at] | d[at + 1] << 8 | d[at + 2] << 16);
             default:
-                return length == 4 ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(d, at)).AddMinutes(BitConverter.ToUInt16(d, at + 2))
+                return length == 4 ? TdsWriter.SqlEpoch.AddDays(BitConverter.ToUInt16(d, at)).AddMinutes(BitConverter.ToUInt16(d, at + 2))
                     : TdsWriter.FromSqlDateTime(BitConverter.ToInt32(d, at), BitConverter.ToUInt32(d, at + 4));
         }
     }
