@@ -4,14 +4,14 @@ using Xunit;
 namespace ElleLix.HistClient.Database.Tests
 {
     /// <summary>
-    /// Two mended slips of aaHttpServer: SetRestrictedGrpNode stored null for its own groups (it cast them to aaGroup),
-    /// and TriggerStateNotification reported no state to the list; on a server logged on to the stand-in's REST service.
+    /// aaHttpServer's restricted group node and state notification, on a server logged on to the stand-in's REST service:
+    /// SetRestrictedGrpNode keeps the server's own group, and TriggerStateNotification reports the state to the list.
     /// </summary>
-    public class SlipTests : IClassFixture<RestHistorian>
+    public class HttpServerGroupAndStateTests : IClassFixture<RestHistorian>
     {
         private readonly RestHistorian m_rest;
 
-        public SlipTests(RestHistorian rest)
+        public HttpServerGroupAndStateTests(RestHistorian rest)
         {
             m_rest = rest;
         }
