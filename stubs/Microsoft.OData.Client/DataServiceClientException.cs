@@ -1,4 +1,4 @@
-// Replacement for Microsoft.OData.Client (not served here): the error answer of the service.
+// Replacement for Microsoft.OData.Client (no net48 version served here): the error answer of the service.
 using System;
 
 namespace Microsoft.OData.Client

@@ -1,4 +1,4 @@
-// Replacement for Microsoft.OData.Client (not served here): a request about to be sent, whose headers can be set.
+// Replacement for Microsoft.OData.Client (no net48 version served here): a request about to be sent, whose headers can be set.
 using System;
 using System.Net;
 

@@ -1,4 +1,4 @@
-// Replacement for Microsoft.OData.Client (not served here): the service context that sends OData GET requests
+// Replacement for Microsoft.OData.Client (no net48 version served here): the service context that sends OData GET requests
 // with HttpWebRequest and reads OData JSON answers ({"value":[...], "@odata.nextLink":...}) into entity objects.
 using System;
 using System.Collections;

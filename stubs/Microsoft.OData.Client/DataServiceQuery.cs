@@ -1,4 +1,4 @@
-// Replacement for Microsoft.OData.Client (not served here): the query base class (a LINQ query sent as an OData URL).
+// Replacement for Microsoft.OData.Client (no net48 version served here): the query base class (a LINQ query sent as an OData URL).
 using System;
 using System.Collections;
 using System.Linq;

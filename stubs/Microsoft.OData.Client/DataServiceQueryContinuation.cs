@@ -1,4 +1,4 @@
-// Replacement for Microsoft.OData.Client (not served here): the link to the next page of a paged answer.
+// Replacement for Microsoft.OData.Client (no net48 version served here): the link to the next page of a paged answer.
 using System;
 
 namespace Microsoft.OData.Client

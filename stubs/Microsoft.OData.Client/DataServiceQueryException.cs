@@ -1,4 +1,4 @@
-// Replacement for Microsoft.OData.Client (not served here): thrown when a query fails.
+// Replacement for Microsoft.OData.Client (no net48 version served here): thrown when a query fails.
 using System;
 
 namespace Microsoft.OData.Client

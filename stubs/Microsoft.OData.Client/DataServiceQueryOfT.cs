@@ -1,4 +1,4 @@
-// Replacement for Microsoft.OData.Client (not served here): a typed query. Where and OrderBy become $filter and
+// Replacement for Microsoft.OData.Client (no net48 version served here): a typed query. Where and OrderBy become $filter and
 // $orderby; a Select on top runs locally over the fetched entities.
 using System;
 using System.Collections;

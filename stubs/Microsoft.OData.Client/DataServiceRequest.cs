@@ -1,4 +1,4 @@
-// Replacement for Microsoft.OData.Client (not served here): a request to the service, known by its address.
+// Replacement for Microsoft.OData.Client (no net48 version served here): a request to the service, known by its address.
 using System;
 
 namespace Microsoft.OData.Client

@@ -1,4 +1,4 @@
-// Replacement for Microsoft.OData.Client (not served here): the answer to one query request (one page of entities).
+// Replacement for Microsoft.OData.Client (no net48 version served here): the answer to one query request (one page of entities).
 using System;
 using System.Collections;
 using System.Collections.Generic;

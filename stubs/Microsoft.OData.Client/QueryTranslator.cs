@@ -1,4 +1,4 @@
-// Replacement for Microsoft.OData.Client (not served here): turns a LINQ query expression into an OData URL
+// Replacement for Microsoft.OData.Client (no net48 version served here): turns a LINQ query expression into an OData URL
 // ($filter with eq/toupper/contains, Where clauses joined by and; $orderby); captured values are evaluated here.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Replacement for Microsoft.OData.Client (not served here): the arguments of DataServiceContext.SendingRequest2.
+// Replacement for Microsoft.OData.Client (no net48 version served here): the arguments of DataServiceContext.SendingRequest2.
 using System;
 
 namespace Microsoft.OData.Client
